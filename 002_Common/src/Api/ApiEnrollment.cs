@@ -1,0 +1,138 @@
+using Common.Helpers;
+using Common.Models.Api;
+using Common.Models.Fido2;
+using Fido2NetLib;
+using Microsoft.Extensions.Logging;
+using System.Text.Json;
+
+namespace Common.Api;
+
+/// <summary>
+/// Client for the two enrolment calls: checking a person's activation code, then activating the
+/// security-key credential and certificate.
+/// </summary>
+public class ApiEnrollment : ApiHandler
+{
+    public ApiEnrollment(IHttpClientHelper httpClientHelper, ILogger logger) : base(httpClientHelper, logger)
+    {
+    }
+
+    /// <summary>
+    /// On success the result holds the CredentialCreateOptions parsed from the response body. On
+    /// any other status it is null, and the status carries the error details.
+    /// </summary>
+    public async Task<ApiResult> ValidateActivationCodeAsync(string personId, string activationCode, CancellationToken cancellationToken)
+    {
+        ApiStatus statusCode = new();
+        object? result = null;
+        HttpResponseMessage? httpResponseMessage;
+
+        // The person identifier and activation code are sent as a JSON body in UTF-8.
+        using var requestBody = new StringContent(JsonSerializer.Serialize(new RaConnectRequest
+        {
+            PersonIdentifier = personId,
+            ActivationCode = activationCode
+        }),
+            System.Text.Encoding.UTF8, "application/json");
+
+        logger.LogDebug("ValidateActivationCodeAsync, Calling backend");
+        var uri = GetCompleteEnrollmentUrl("/api/ra/v1/connect");
+        // Transport failures and cancellation surface here as exceptions, not as an ApiResult.
+        // Callers can map them with GetExceptionReason.
+        httpResponseMessage = await client.PostAsync(uri, requestBody, cancellationToken);
+
+        logger.LogDebug("Call complete");
+
+        switch (httpResponseMessage.StatusCode)
+        {
+            case System.Net.HttpStatusCode.OK:
+                {
+                    var content = await httpResponseMessage.Content.ReadAsStringAsync();
+                    var challenge = CredentialCreateOptions.FromJson(content);
+                    result = challenge;
+                    statusCode.StatusCode = ApiStatus.ApiStatusCode.Success;
+                    statusCode.HttpStatusCode = httpResponseMessage.StatusCode;
+                }
+                break;
+            // Every non-OK status takes this branch, so the body is always parsed as an
+            // ExtendedApiError.
+            case System.Net.HttpStatusCode.BadRequest:
+            default:
+                {
+                    var content = await httpResponseMessage.Content.ReadAsStringAsync();
+                    var extendedApiError = JsonSerializer.Deserialize<ExtendedApiError>(content);
+                    statusCode.StatusCode = ApiStatus.ApiStatusCode.Error;
+                    statusCode.HttpStatusCode = httpResponseMessage.StatusCode;
+                    // The cast runs even when the error body has no sub-status.
+                    statusCode.SubStatusCode = (ApiStatus.ApiSubStatusCode)extendedApiError?.SubStatus?.Code!;
+                    statusCode.Message = extendedApiError?.Messages?.FirstOrDefault() ?? string.Empty;
+                }
+                break;
+        }
+
+        logger.LogDebug(statusCode.ToString());
+
+        return new ApiResult(statusCode, result);
+    }
+
+    /// <summary>
+    /// On success the result holds the certificate from the registration response, which may be
+    /// null. On an error status the result stays null.
+    /// </summary>
+    public async Task<ApiResult> ActivateCertificateAsync(PublicKeyCredentialCreate createOptions, CancellationToken cancellationToken)
+    {
+        ApiStatus statusCode = new();
+        object? result = null;
+        HttpResponseMessage? httpResponseMessage;
+
+        using var requestBody = new StringContent(JsonSerializer.Serialize(createOptions), System.Text.Encoding.UTF8, "application/json");
+
+        logger.LogDebug("ActivateCertificateAsync, Calling backend");
+        var uri = GetCompleteActivationUrl("/api/ra/v1/activate");
+        httpResponseMessage = await client.PostAsync(uri, requestBody, cancellationToken);
+
+        logger.LogDebug("Call complete");
+
+        switch (httpResponseMessage.StatusCode)
+        {
+            case System.Net.HttpStatusCode.OK:
+                {
+                    var content = await httpResponseMessage.Content.ReadAsStringAsync();
+                    var registrationResponse = RegistrationResponse.FromJson(content);
+                    var credential = registrationResponse?.Certificate;
+                    result = credential;
+                    statusCode.StatusCode = ApiStatus.ApiStatusCode.Success;
+                    statusCode.HttpStatusCode = httpResponseMessage.StatusCode;
+                }
+                break;
+            // These statuses are expected to carry an error body. Unlike the connect call, no
+            // sub-status is copied.
+            case System.Net.HttpStatusCode.BadRequest:
+            case System.Net.HttpStatusCode.Unauthorized:
+            case System.Net.HttpStatusCode.TooManyRequests:
+            case System.Net.HttpStatusCode.InternalServerError:
+                {
+                    var content = await httpResponseMessage.Content.ReadAsStringAsync();
+                    var extendedApiError = JsonSerializer.Deserialize<ExtendedApiError>(content);
+                    statusCode.StatusCode = ApiStatus.ApiStatusCode.Error;
+                    statusCode.HttpStatusCode = httpResponseMessage.StatusCode;
+                    statusCode.Message = extendedApiError?.Messages?.FirstOrDefault() ?? string.Empty;
+                }
+                break;
+            // Any other status is read the same way, with an added null check on the body.
+            default:
+                {
+                    var content = await httpResponseMessage.Content.ReadAsStringAsync();
+                    var extendedApiError = content != null ? JsonSerializer.Deserialize<ExtendedApiError>(content) : null;
+                    statusCode.StatusCode = ApiStatus.ApiStatusCode.Error;
+                    statusCode.HttpStatusCode = httpResponseMessage.StatusCode;
+                    statusCode.Message = extendedApiError?.Messages?.FirstOrDefault() ?? string.Empty;
+                };
+                break;
+        }
+
+        logger.LogDebug(statusCode.ToString());
+
+        return new ApiResult(statusCode, result);
+    }
+}
