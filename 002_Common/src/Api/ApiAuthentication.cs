@@ -210,7 +210,7 @@ public class ApiAuthentication : ApiHandler
         logger.LogDebug("CancelAuthRequestAsync, Calling backend");
         // The challenge is escaped because it goes into the query string, where characters such as
         // '+', '/' or '=' would otherwise alter it.
-        var response = await client.GetAsync(GetCompleteAuthenticationUrl("/api/auth/v1/cancel?challenge={0}", Uri.EscapeDataString(challenge)));
+        var response = await client.GetAsync(GetCompleteAuthenticationUrl("/api/auth/v1/cancel?challenge={0}", new[] { Uri.EscapeDataString(challenge) }));
         logger.LogDebug("Call complete");
 
         switch (response.StatusCode)

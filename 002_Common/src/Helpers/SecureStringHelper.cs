@@ -16,7 +16,7 @@ namespace Common.Helpers
         /// </summary>
         public static readonly List<char> NumericalCharacters = ['0', '1', '2', '3', '4', '5', '6', '7', '8', '9'];
 
-        public static bool IsSecureStringEqual(SecureString firstString, SecureString secondString)
+        public static bool IsSecureStringEqual(this SecureString firstString, SecureString secondString)
         {
             if (firstString != null && secondString != null)
             {
@@ -57,7 +57,7 @@ namespace Common.Helpers
         /// Returns false for null or empty input; each byte is widened to char before the lookup,
         /// so only characters whose bytes fall in the allowed set pass.
         /// </summary>
-        public static bool SecureStringContainsOnly(SecureString secureString, List<char> allowedCharacters)
+        public static bool SecureStringContainsOnly(this SecureString secureString, List<char> allowedCharacters)
         {
             if (secureString == null || secureString.IsEmpty)
             {

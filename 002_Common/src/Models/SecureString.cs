@@ -37,12 +37,12 @@ namespace Common.Models
         /// </summary>
         public bool IsEmpty
         {
-            // This reads the first byte of the stored buffer, not the decrypted text; Clear zeroes
-            // the whole buffer, which makes this true.
+            // This reads the stored buffer, not the decrypted text: only a buffer of zeros, as Clear
+            // leaves it, is empty. A ciphertext byte may be zero by chance, so one byte is not enough.
             get
             {
                 if (isDisposed) throw new ObjectDisposedException(nameof(SecureString));
-                return protectedData?.First() == 0;
+                return protectedData?.All(b => b == 0) == true;
             }
         }
 

@@ -82,7 +82,7 @@ namespace Common.Services
             var api = new ApiAuthentication(httpClientHelper, logger);
             var serverResult = await api.CheckPendingRequestsAsync(credentialIds, autostartToken, cancellationToken);
 
-            if (serverResult.ApiStatus.StatusCode != ApiStatus.StatusCode.Success)
+            if (serverResult.ApiStatus.StatusCode != ApiStatus.ApiStatusCode.Success)
             {
 
                 if (serverResult.ApiStatus.HttpStatusCode == System.Net.HttpStatusCode.Forbidden)
@@ -171,7 +171,7 @@ namespace Common.Services
             logger.LogDebug("Completing auth request ({eventAuthComplete})", "Cert Auth Complete");
 
             var serverResult = await api.CompleteAuthRequestAsync(publicKeyCredentialGet, cancellationToken);
-            if (serverResult.ApiStatus.StatusCode != ApiStatus.StatusCode.Success)
+            if (serverResult.ApiStatus.StatusCode != ApiStatus.ApiStatusCode.Success)
             {
                 if (serverResult.ApiStatus.HttpStatusCode == System.Net.HttpStatusCode.BadRequest)
                 {
@@ -205,9 +205,9 @@ namespace Common.Services
 
             var api = new ApiAuthentication(httpClientHelper, logger);
             // The server identifies the request to cancel by the Base64Url form of its challenge.
-            var serverResult = await api.CancelAuthRequestAsync(Fido2NetLib.Base64Url.Encode(credentialRequestOptions?.Challenge));
+            var serverResult = await api.CancelAuthRequestAsync(Base64Helper.Base64UrlEncode(credentialRequestOptions?.Challenge));
 
-            if (serverResult.ApiStatus.StatusCode != ApiStatus.StatusCode.Success)
+            if (serverResult.ApiStatus.StatusCode != ApiStatus.ApiStatusCode.Success)
             {
                 logger.LogDebug("Status not Success, returning false ({eventAuthCancel})", "Cert Auth Cancel");
                 return false;
@@ -238,7 +238,7 @@ namespace Common.Services
             credentialRequestOptions.Extensions.TryGetValue("oobauth", out serializedExtensionValue);
             if (!string.IsNullOrEmpty(serializedExtensionValue))
             {
-                var dataBytes = Fido2NetLib.Base64Url.Decode(serializedExtensionValue);
+                var dataBytes = Base64Helper.Base64UrlDecode(serializedExtensionValue);
                 var ae = OobAuthExtensionRequest.FromJson(Encoding.UTF8.GetString(dataBytes));
                 authExtensions.Add(ae);
             }
@@ -246,7 +246,7 @@ namespace Common.Services
             credentialRequestOptions.Extensions.TryGetValue("oobsign", out serializedExtensionValue);
             if (!string.IsNullOrEmpty(serializedExtensionValue))
             {
-                var dataBytes = Fido2NetLib.Base64Url.Decode(serializedExtensionValue);
+                var dataBytes = Base64Helper.Base64UrlDecode(serializedExtensionValue);
                 var ae = OobSignExtensionRequest.FromJson(Encoding.UTF8.GetString(dataBytes));
                 authExtensions.Add(ae);
             }

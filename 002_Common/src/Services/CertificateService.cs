@@ -37,7 +37,7 @@ namespace Common.Services
 
             ApiResult serverResult = await api.CheckRevocationStatusAsync(x509Certificates);
 
-            if (serverResult.ApiStatus.StatusCode != ApiStatus.StatusCode.Success)
+            if (serverResult.ApiStatus.StatusCode != ApiStatus.ApiStatusCode.Success)
             {
                 logger.LogDebug("Failed call to server");
                 // A failed call returns an empty dictionary, just as a result with no entries

@@ -143,7 +143,7 @@ namespace Common.Services
             }
             // The message says activated even when the value logged is false.
             logger.LogDebug("Certificate activated, returning {value}", activationSucceeded.ToString());
-            return activationSucceeded ? EnrollmentRegisterResult.ActivationSuccess : EnrollmentRegisterResult.ActivationFailed;
+            return activationSucceeded ? EnrollmentRegisterResult.ActivationSuccessful : EnrollmentRegisterResult.ActivationFailed;
         }
     }
 }

@@ -98,7 +98,9 @@ namespace Common.Models.Api
             CertificateEncodingError = 9005,
             FailedToSerializeExtension = 9006,
             FidoMismatchingIds = 9007,
-            MissingCertificate = 9008
+            MissingCertificate = 9008,
+            NonExistingEndpoint = 9009,
+            UnknownSessionId = 9010
         }
 
         public ApiStatusCode StatusCode { get; set; }
@@ -362,5 +364,107 @@ namespace Common.Models.Api
             // FromJson catches that.
             this.OcspResponse = ocspResponse is null ? null : new OcspResp(ocspResponse);
         }
+    }
+}
+
+namespace Common.Models.Api
+{
+    /// <summary>
+    /// A message from the server to the card holder. DoNotShow is the holder's choice, kept on the
+    /// client only.
+    /// </summary>
+    public class UserMessage
+    {
+        [System.Text.Json.Serialization.JsonPropertyName("title")]
+        public string? Title { get; set; }
+
+        [System.Text.Json.Serialization.JsonPropertyName("message")]
+        public string? Message { get; set; }
+
+        [JsonIgnore]
+        public bool DoNotShow { get; set; }
+    }
+
+    public class VersionCheckResponse
+    {
+        [System.Text.Json.Serialization.JsonPropertyName("allowOsVersion")]
+        public bool AllowOsVersion { get; set; }
+
+        [System.Text.Json.Serialization.JsonPropertyName("allowAppVersion")]
+        public bool AllowAppVersion { get; set; }
+
+        [System.Text.Json.Serialization.JsonPropertyName("allowBiometrics")]
+        public bool AllowBiometrics { get; set; }
+    }
+
+    /// <summary>
+    /// The error body of the server: its messages and an optional sub-status with values.
+    /// </summary>
+    public class ExtendedApiError
+    {
+        [System.Text.Json.Serialization.JsonPropertyName("messages")]
+        public string[]? Messages { get; set; }
+
+        [System.Text.Json.Serialization.JsonPropertyName("subStatus")]
+        public ApiSubStatus? SubStatus { get; set; }
+    }
+
+    public class ApiSubStatus
+    {
+        [System.Text.Json.Serialization.JsonPropertyName("code")]
+        public int Code { get; set; }
+
+        [System.Text.Json.Serialization.JsonPropertyName("values")]
+        public string[]? Values { get; set; }
+    }
+
+    public class RevocationStatusData
+    {
+        [System.Text.Json.Serialization.JsonPropertyName("type")]
+        public RevocationStatusType? Type { get; set; }
+
+        [System.Text.Json.Serialization.JsonPropertyName("status")]
+        public CredentialStatus Status { get; set; }
+
+        [System.Text.Json.Serialization.JsonPropertyName("reason")]
+        public RevocationReason Reason { get; set; }
+
+        [System.Text.Json.Serialization.JsonPropertyName("ocspResponse")]
+        public string? OcspResponse { get; set; }
+
+        [System.Text.Json.Serialization.JsonPropertyName("credentialId")]
+        public string? CredentialId { get; set; }
+    }
+
+    public class RevocationStatusRequest
+    {
+        /// <summary>
+        /// Base64 DER of each certificate.
+        /// </summary>
+        [System.Text.Json.Serialization.JsonPropertyName("certificates")]
+        public string[]? Certificates { get; set; }
+    }
+
+    public class RegistrationResponse : JsonData<RegistrationResponse>
+    {
+        [System.Text.Json.Serialization.JsonPropertyName("certificate")]
+        public string? Certificate { get; set; }
+    }
+
+    public class U2FRevocationStatus : RevocationStatus
+    {
+        public string CredentialId { get; set; }
+
+        public U2FRevocationStatus(CredentialStatus status, RevocationReason reason, string credentialId)
+        {
+            this.Status = status;
+            this.Reason = reason;
+            this.CredentialId = credentialId;
+        }
+    }
+
+    public class UpdatePinCodeResult
+    {
+        public UpdatePinResultCode ResultCode { get; set; } = UpdatePinResultCode.BadParameters;
     }
 }

@@ -1,4 +1,3 @@
-using Common.Models.Fido2.Converters;
 using PeterO.Cbor;
 
 namespace Common.Models.Fido2

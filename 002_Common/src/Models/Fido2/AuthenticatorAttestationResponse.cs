@@ -1,4 +1,3 @@
-using Common.Models.Fido2.Converters;
 using System.Text.Json.Serialization;
 
 namespace Common.Models.Fido2

@@ -1,4 +1,3 @@
-using Common.Models.Fido2.Converters;
 using Org.BouncyCastle.Pkcs;
 using PeterO.Cbor;
 using System.Security.Cryptography.X509Certificates;
