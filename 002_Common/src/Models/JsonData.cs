@@ -43,5 +43,12 @@ namespace Common.Models
 
         [JsonPropertyName("hasToken")]
         public bool HasToken { get; set; }
+
+        /// <summary>
+        /// Serial number of the token in the reader, or of the card that uses its slot; null when
+        /// the reader is empty.
+        /// </summary>
+        [JsonPropertyName("tokenId")]
+        public string? TokenId { get; set; }
     }
 }

@@ -3,6 +3,7 @@ using System;
 using Tokens.Implementations;
 using System.Collections.Generic;
 using Common.Models;
+using Common.Services;
 using Net.Pkcs11Interop.Common;
 
 namespace Tokens
@@ -14,7 +15,7 @@ namespace Tokens
     public interface ITokenManager 
     {
         event EventHandler TokensChanged;
-        ITokenManager Initialize(ILocalConfiguration settings, IPkcs11Library library = null);
+        ITokenManager Initialize(ILocalConfigurationService settings, IPkcs11Library library = null);
         List<IToken> GetAvailableTokens(bool refresh = false);
         List<ReaderInfo> GetAvailableReaders(bool withTokenPresent = false);
         IPkcs11Library GetPkcs11Library();

@@ -10,7 +10,6 @@ using Tokens.Models.Exceptions;
 using Net.Pkcs11Interop.HighLevelAPI.MechanismParams;
 using System.IO;
 using System.Security.Cryptography;
-using Common.Utils;
 using PCSC.Monitoring;
 using PCSC;
 using Tokens.Models.Messages.Internal;
@@ -20,7 +19,8 @@ using Net.Pkcs11Interop.HighLevelAPI81.Factories;
 using Tokens.Services;
 using Tokens.Implementations;
 using Common.Models;
-using Tokens.Implementations.Mobile;
+using Common.Helpers;
+using Common.Services;
 
 namespace Tokens
 {
@@ -88,7 +88,7 @@ namespace Tokens
         /// list, reloads the library and calls InitializePCSCMonitors again, which replaces the
         /// monitor dictionary without cancelling the monitors it held.
         /// </summary>
-        public ITokenManager Initialize(ILocalConfiguration settings, IPkcs11Library library = null)
+        public ITokenManager Initialize(ILocalConfigurationService settings, IPkcs11Library library = null)
         {
             lock (mutex)
             {
@@ -197,7 +197,7 @@ namespace Tokens
             return localPathDefinedInApp;
         }
 
-        public ILocalConfiguration LocalSettings { get; private set; }
+        public ILocalConfigurationService LocalSettings { get; private set; }
 
         /// <summary>
         /// Forwards any event to TokensChanged with this manager as the sender.
@@ -327,13 +327,13 @@ namespace Tokens
             try
             {
                 Log.Debug("Reading ATR from card reader: {0}", readerName);
-                if (!readerName.StartsWith(SoftToken.ReaderNamePrefix))
+                if (!readerName.StartsWith(SoftToken.ReaderName))
                 {
                     using (ISCardContext context = ContextFactory.Instance.Establish(SCardScope.System))
                     {
                         using (ICardReader reader = context.ConnectReader(readerName, SCardShareMode.Shared, SCardProtocol.Any))
                         {
-                            returnResult = HexUtils.ToHexString(reader.GetAttrib(SCardAttribute.AtrString));
+                            returnResult = HexHelper.ToHexString(reader.GetAttrib(SCardAttribute.AtrString));
                         }
                     }
                 }
@@ -367,7 +367,7 @@ namespace Tokens
                     string implAssemblyName = parms[1];
                     string implClassName = parms[2];
 
-                    if (HexUtils.AreEqual(atr, configAtr, implAssemblyName))
+                    if (HexHelper.AreEqual(atr, configAtr))
                     {
                         // The type is looked up only in this assembly. An unknown class name gives
                         // null and Activator then throws, which GetAvailableTokens wraps as
@@ -419,7 +419,7 @@ namespace Tokens
         {
             try
             {
-                Log.Debug("Card inserted (ATR={0})", HexUtils.ToHexString(args.Atr));
+                Log.Debug("Card inserted (ATR={0})", HexHelper.ToHexString(args.Atr));
                 // Pause a bit so that the card is considered usuable by p11 and token init will succeed.
                 // Cards just inserted in a card reader can be considered unusable for a few ms according to PCSC spec.
                 System.Threading.Thread.Sleep(50);
@@ -557,7 +557,7 @@ namespace Tokens
                     }
 
                     // Skip software slots provided by some PKCS#11 implementations (OpenSC)
-                    if (!si.SlotFlags.HardwareSlot && !(si.SlotDescription == SoftToken.ReaderNamePrefix))
+                    if (!si.SlotFlags.HardwareSlot && !si.SlotDescription.StartsWith(SoftToken.ReaderName))
                     {
                         Log.Debug("Skipping non-hardware slot ({0}): {1}", slot.SlotId, si.SlotDescription);
                         continue;

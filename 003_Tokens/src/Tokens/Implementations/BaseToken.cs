@@ -442,10 +442,9 @@ namespace Tokens.Implementations {
 
 			// Retrieve the public key (only modulus and exponent are important) from the certificate and check if we can already find a public key on the token
 			if (certificate != null) {
-				// The key is read through the legacy PublicKey.Key property and only an
-				// RSACryptoServiceProvider instance is accepted. Any other key object gives null,
-				// and the cast to the RSAParameters struct then throws.
-				System.Security.Cryptography.RSAParameters certificatePublicParameters = (System.Security.Cryptography.RSAParameters)(certificate.PublicKey.Key as System.Security.Cryptography.RSACryptoServiceProvider)?.ExportParameters(false);
+				// Only an RSA key is accepted; for any other key GetRSAPublicKey gives null and the
+				// export throws.
+				System.Security.Cryptography.RSAParameters certificatePublicParameters = certificate.GetRSAPublicKey()!.ExportParameters(false);
 				List<IObjectAttribute> certificateSearchTemplate = new List<IObjectAttribute>() {
 					session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true),
 					session.Factories.ObjectAttributeFactory.Create(CKA.CKA_PRIVATE, false),

@@ -3,10 +3,7 @@ using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
 using Net.Pkcs11Interop.LowLevelAPI80;
 using System.Security.Cryptography.X509Certificates;
-using Tokens.Extensions;
-using Tokens.Helpers;
 using Tokens.Models;
-using Tokens.Models.DataTypes;
 using Tokens.Models.Exceptions;
 using System.Diagnostics.CodeAnalysis;
 

@@ -119,7 +119,7 @@ public class SoftToken : BaseToken
             {
                 SecureStringHelper.ProcessSecureString(pin, pinBuf =>
                 {
-                    session.Login(CKU.User, pinBuf);
+                    session.Login(CKU.CKU_USER, pinBuf);
                 });
 
                 switch (type)
@@ -207,7 +207,7 @@ public class SoftToken : BaseToken
                 SecureStringHelper.ProcessSecureString(puk, pukBuf =>
                 {
                     // need to login with puk first to be able to create a new pin
-                    session.Login(CKU.SecurityOfficer, pukBuf);
+                    session.Login(CKU.CKU_SO, pukBuf);
 
                     // keep track of puk retries (because we don't have any reliable way to get this info from the PKCS#11 lib)
                     pukRetries = MaxPukRetries;

@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System.Runtime.Serialization;
 
-namespace Token.Models
+namespace Tokens.Models
 {
     /// <summary>
     /// Key description exchanged as JSON; the property names below form the wire format, so
@@ -24,28 +24,5 @@ namespace Token.Models
         [JsonProperty("keyId")]
         public string KeyId{ get; set; }
         
-    }
-
-    /// <summary>
-    /// Serialized as the EnumMember string value rather than as a number; an unknown string fails
-    /// deserialization.
-    /// </summary>
-    [JsonConverter(typeof(StringEnumConverter))]
-    public enum AlgorithmType
-    {
-        [EnumMember(Value = "rsa")]
-        Rsa,
-    }
-    
-    /// <summary>
-    /// Written as "auth" or "sign" in JSON; adding a member needs a matching EnumMember value.
-    /// </summary>
-    [JsonConverter(typeof(StringEnumConverter))]
-    public enum KeySpecType
-    {
-        [EnumMember(Value = "auth")]
-        Auth,
-        [EnumMember(Value = "sign")]
-        Sign,
     }
 }
