@@ -1,5 +1,3 @@
-using AuthenticationClient.Resources.Strings;
-
 namespace AuthenticationClient.Helpers;
 
 /// <summary>

@@ -92,7 +92,7 @@ public partial class ChangePin1ViewModel : BaseViewModel, IQueryAttributable
         try
         {
             // Validate current PIN
-            var errorMessage = tokenHelper.LoginToToken(PinType.User, PinCodeEntryValue);
+            var errorMessage = tokenHelper.LoginToToken(PinType.Authentication, PinCodeEntryValue);
             PinErrorMessage = string.IsNullOrEmpty(errorMessage) ? string.Empty : errorMessage;
             PinHasErrors = !string.IsNullOrEmpty(PinErrorMessage);
 
@@ -104,7 +104,7 @@ public partial class ChangePin1ViewModel : BaseViewModel, IQueryAttributable
 
                 // A failed login that leaves the user PIN blocked sends the same token to the
                 // unblock flow instead of staying on this page.
-                if (activeTokenInfo.Token.IsPinBlocked(PinType.User))
+                if (activeTokenInfo.Token.IsPinBlocked(PinType.Authentication))
                 {
                     var navigationParameters = new NavigationParameters("activeTokenInfo", activeTokenInfo);
                     await GotoPage("UnblockPin1Page", navigationParameters.GetParameters(), false);
@@ -113,7 +113,7 @@ public partial class ChangePin1ViewModel : BaseViewModel, IQueryAttributable
             }
 
             // Change the PIN
-            var cardReturnValue = tokenHelper.ChangePin(PinType.User, PinCodeEntryValue, NewPinCodeEntryValue);
+            var cardReturnValue = tokenHelper.ChangePin(PinType.Authentication, PinCodeEntryValue, NewPinCodeEntryValue);
             NewPinErrorMessage = string.IsNullOrEmpty(cardReturnValue) ? string.Empty : cardReturnValue;
             NewPinHasErrors = !string.IsNullOrEmpty(NewPinErrorMessage);
 
@@ -157,7 +157,7 @@ public partial class ChangePin1ViewModel : BaseViewModel, IQueryAttributable
 
         // Resetting these flags disables the change command until every field is re-validated
         // against the newly loaded limits.
-        await MainThread.InvokeOnMainThreadAsync(() =>
+        await Application.Current!.Dispatcher.DispatchAsync(() =>
         {
             IsPopoverViewVisible = false;
 

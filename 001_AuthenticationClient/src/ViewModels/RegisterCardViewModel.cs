@@ -129,7 +129,7 @@ namespace AuthenticationClient.ViewModels
                     if (activeTokenInfo.Token.IsPinBlocked(PinType.Signature))
                     {
                         var parameters = new NavigationParameters("activeTokenInfo", activeTokenInfo);
-                        await GotoPage(nameof(Views.UnblockPinPages.UnblockPin1Page), parameters.GetParameters());
+                        await GotoPage(nameof(Views.UnblockPin1Page), parameters.GetParameters());
                     }
                     return;
                 }
@@ -230,7 +230,7 @@ namespace AuthenticationClient.ViewModels
             // True when at least one activation returns Success, even if others fail; with three
             // certificates and one Success the flow counts as done. No certificates to register
             // yields false and the failed state.
-            return activationResults.Any(result => result == EnrollmentRegisterResult.Success);
+            return activationResults.Any(result => result == EnrollmentRegisterResult.ActivationSuccessful);
         }
 
         private bool IsPinCodeValidLength()
@@ -252,19 +252,19 @@ namespace AuthenticationClient.ViewModels
             {
                 case GenericMessageState.None:
                 case GenericMessageState.RegCardStart:
-                    PrimaryButtonText = App.Authentication_Authenticate;
+                    PrimaryButtonText = Resources.Languages.App.Authentication_Authenticate;
                     PrimaryButtonCommand = AuthenticateCommand;
                     break;
                 case GenericMessageState.GenericNoNetworkConnection:
-                    PrimaryButtonText = App.Common_NoNetworkConnection_Button;
+                    PrimaryButtonText = Resources.Languages.App.Common_NoNetworkConnection_Button;
                     PrimaryButtonCommand = RestartFlowCommand;
                     break;
                 case GenericMessageState.RegFailed:
-                    PrimaryButtonText = App.Registration_Failed_ButtonText;
+                    PrimaryButtonText = Resources.Languages.App.Registration_Failed_ButtonText;
                     PrimaryButtonCommand = RestartFlowCommand;
                     break;
                 case GenericMessageState.RegFailedException:
-                    PrimaryButtonText = App.Registration_Failed_ButtonText;
+                    PrimaryButtonText = Resources.Languages.App.Registration_Failed_ButtonText;
                     PrimaryButtonCommand = ResetRegistrationCommand;
                     break;
             }

@@ -6,14 +6,15 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Common.Services;
-using AuthenticationClient.Resources.Localization;
+using AuthenticationClient.Helpers;
 using Common.Models;
 using Common;
 using Common.Helpers;
 using Serilog;
 using Tokens;
-using General.Models;
-using AuthenticationClient.Pages;
+using AuthenticationClient.Views;
+using AuthenticationClient.Views.RegisterCard;
+using AuthenticationClient.Views.Settings;
 using Tokens.Services;
 
 namespace AuthenticationClient.ViewModels

@@ -268,9 +268,9 @@ public partial class UnblockPin1ViewModel : BaseViewModel, IQueryAttributable
         // set from the query, or this line fails.
         TokenHelper helper = new(ActiveTokenInfo.Token, logger);
         // The template is selected to be the default one
-        if (ActiveTokenInfo.Token.IsPinBlocked(PinType.DefaultTemplate))
+        if (ActiveTokenInfo.Token.IsPinBlocked(PinType.Authentication))
         {
-            (string? pukStatusCode, bool hasWarnings) = helper.UnlockPin(PinType.DefaultTemplate, NewPinCodeEntryValue, PukCodeEntryValue, false);
+            (string? pukStatusCode, bool hasWarnings) = helper.UnlockPin(PinType.Authentication, NewPinCodeEntryValue, PukCodeEntryValue, false);
             // A warning result stops here and only shows the general message. The unblock-code
             // error state and the entered values are left as they are.
             if (hasWarnings)

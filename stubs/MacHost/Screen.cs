@@ -1,0 +1,164 @@
+// Stand-in for the screen and the hands: prints the current page (title, visible texts, the buttons,
+// entries and tappable items numbered, the menu bar) whenever it changes, and carries out typed
+// commands: tap N, type N text, menu N, back, open URL, quit.
+using System.Text;
+using Foundation;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using UIKit;
+
+namespace MacHost;
+
+public class Screen(Host host, TextReader input, TextWriter output)
+{
+    private readonly object gate = new();
+    private List<Item> items = new();
+    private List<Item> menu = new();
+    private string shown = string.Empty;
+
+    private record Item(string Text, Action<string> Act);
+
+    public void Run()
+    {
+        using var poll = new System.Threading.Timer(_ => Refresh(), null, 250, 250);
+        Refresh();
+        string? line;
+        while ((line = input.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line == "quit") break;
+            if (line.Length == 0) continue;
+            try
+            {
+                host.Invoke(() => Execute(line));
+            }
+            catch (Exception ex)
+            {
+                lock (gate) output.WriteLine("! " + ex.Message);
+            }
+            Thread.Sleep(100);
+            Refresh();
+        }
+    }
+
+    private void Execute(string line)
+    {
+        var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+        switch (parts[0])
+        {
+            case "tap": Pick(items, parts).Act(string.Empty); break;
+            case "type": Pick(items, parts).Act(parts.Length > 2 ? parts[2] : string.Empty); break;
+            case "menu": Pick(menu, parts).Act(string.Empty); break;
+            case "back": host.AppDelegate.Window.Page?.SendBackButtonPressed(); break;
+            case "open": host.AppDelegate.OpenUrl(UIKit.UIApplication.SharedApplication, new NSUrl(line[5..].Trim()), new NSDictionary()); break;
+            default: throw new InvalidOperationException("commands: tap N, type N text, menu N, back, open URL, quit");
+        }
+    }
+
+    private static Item Pick(List<Item> list, string[] parts)
+    {
+        if (parts.Length < 2 || !int.TryParse(parts[1], out var number) || number < 1 || number > list.Count)
+            throw new InvalidOperationException("no item " + (parts.Length > 1 ? parts[1] : string.Empty));
+        return list[number - 1];
+    }
+
+    private void Refresh()
+    {
+        try
+        {
+            var (text, newItems, newMenu) = host.Invoke(Render);
+            lock (gate)
+            {
+                items = newItems;
+                menu = newMenu;
+                if (text == shown) return;
+                shown = text;
+                output.WriteLine(text);
+                output.Flush();
+            }
+        }
+        catch (InvalidOperationException)
+        {
+            // The loop has stopped.
+        }
+    }
+
+    private (string, List<Item>, List<Item>) Render()
+    {
+        var text = new StringBuilder();
+        var found = new List<Item>();
+        var menuItems = new List<Item>();
+        var root = host.AppDelegate.Window?.Page;
+        var page = root is Shell shell ? shell.CurrentPage : root;
+        if (page == null) return (string.Empty, found, menuItems);
+
+        text.AppendLine($"==== {page.Title ?? page.GetType().Name} ====");
+        Walk(page, text, found);
+
+        var delegateMenus = host.AppDelegate.MenuBuilder.Menus;
+        if (delegateMenus.Contains(UIKit.UIMenuIdentifier.Application.GetConstant().Value))
+        {
+            menuItems.Add(new Item("App > About", _ => CallExport("orderFrontStandardAboutPanel:")));
+        }
+        foreach (var bar in page.MenuBarItems)
+        {
+            foreach (var entry in bar.OfType<MenuFlyoutItem>())
+            {
+                menuItems.Add(new Item($"{bar.Text} > {entry.Text}", _ => ((IMenuItemController)entry).Activate()));
+            }
+        }
+        if (menuItems.Count > 0)
+        {
+            text.AppendLine("menu: " + string.Join("   ", menuItems.Select((m, i) => $"[m{i + 1}] {m.Text}")));
+        }
+        return (text.ToString(), found, menuItems);
+    }
+
+    /// <summary>Sends a menu's selector to the app delegate, as the system's menu bar does.</summary>
+    private void CallExport(string selector)
+    {
+        var method = host.AppDelegate.GetType().GetMethods().First(m => m.GetCustomAttributes(typeof(ExportAttribute), true).OfType<ExportAttribute>().Any(a => a.Selector == selector));
+        method.Invoke(host.AppDelegate, [new NSObject(IntPtr.Zero)]);
+    }
+
+    private static void Walk(Element element, StringBuilder text, List<Item> items)
+    {
+        if (element is VisualElement visual && !visual.IsVisible) return;
+        string disabled = element is VisualElement { IsEnabled: false } ? " (disabled)" : string.Empty;
+        switch (element)
+        {
+            case Label label:
+                var labelText = label.Text ?? string.Concat(label.FormattedText?.Spans.Select(s => s.Text) ?? []);
+                var tap = label.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
+                if (tap != null)
+                    Add(items, text, $"(link) {labelText}", _ => { if (tap.Command?.CanExecute(tap.CommandParameter) == true) tap.Command.Execute(tap.CommandParameter); });
+                else if (!string.IsNullOrWhiteSpace(labelText))
+                    text.AppendLine("    " + labelText);
+                return;
+            case Button button:
+                Add(items, text, $"(button) {button.Text}{disabled}", _ => ((IButtonController)button).SendClicked());
+                return;
+            case ImageButton imageButton:
+                Add(items, text, $"(button) {imageButton.AutomationId ?? (imageButton.Source as FileImageSource)?.File}{disabled}", _ => ((IButtonController)imageButton).SendClicked());
+                return;
+            case Entry entry:
+                Add(items, text, $"(entry) {entry.Text}{disabled}", value => entry.Text = value);
+                return;
+        }
+        var isChecked = element.GetType().GetProperty("IsChecked");
+        if (isChecked?.PropertyType == typeof(bool))
+        {
+            Add(items, text, $"(check) [{((bool)isChecked.GetValue(element)! ? "x" : " ")}]", _ => isChecked.SetValue(element, !(bool)isChecked.GetValue(element)!));
+        }
+        foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>())
+        {
+            Walk(child, text, items);
+        }
+    }
+
+    private static void Add(List<Item> items, StringBuilder text, string description, Action<string> act)
+    {
+        items.Add(new Item(description, act));
+        text.AppendLine($"[{items.Count}] {description}");
+    }
+}
