@@ -18,6 +18,8 @@ public class Screen(Host host, TextReader input, TextWriter output)
 
     private record Item(string Text, Action<string> Act);
 
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ScrollView, object> ShownScrollViews = new();
+
     public void Run()
     {
         using var poll = new System.Threading.Timer(_ => Refresh(), null, 250, 250);
@@ -144,6 +146,13 @@ public class Screen(Host host, TextReader input, TextWriter output)
             case Entry entry:
                 Add(items, text, $"(entry) {entry.Text}{disabled}", value => entry.Text = value);
                 return;
+        }
+        if (element is ScrollView scrollView && !ShownScrollViews.TryGetValue(scrollView, out _))
+        {
+            // The whole content is printed at once, as if the reader had scrolled to its end (one
+            // step at least, so that the move is reported).
+            ShownScrollViews.Add(scrollView, new object());
+            ((IScrollViewController)scrollView).SetScrolledPosition(0, Math.Max(scrollView.ContentSize.Height - scrollView.Height, 1));
         }
         var isChecked = element.GetType().GetProperty("IsChecked");
         if (isChecked?.PropertyType == typeof(bool))

@@ -35,7 +35,6 @@ namespace AuthenticationClient.ViewModels
             this.preferencesService = preferencesService;
             this.logger = logger;
             userMessageHelper = new UserMessageHelper(preferencesService);
-            _ = Task.Run(async () => await InitializeAsync());
         }
         public void ApplyQueryAttributes(IDictionary<string, object> query)
         {

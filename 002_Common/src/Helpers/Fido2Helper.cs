@@ -15,7 +15,7 @@ public static class Fido2Helper
 {
     private const string AttestationFormat = "packed";
     private const string CreateType = "webauthn.create";
-    private const string GetType = "webauthn.get";
+    private const string GetRequestType = "webauthn.get";
     private const int AaguidLength = 16;
 
     public static byte[] GetCredentialId(X509Certificate2 certificate)
@@ -79,7 +79,7 @@ public static class Fido2Helper
             extensions[authSecretResult.ExtensionName] = authSecretResult;
         }
 
-        var clientData = new ClientDataJson { Challenge = Base64Helper.Base64UrlEncode(options.Challenge), Origin = origin, Type = GetType }.GetEncoded();
+        var clientData = new ClientDataJson { Challenge = Base64Helper.Base64UrlEncode(options.Challenge), Origin = origin, Type = GetRequestType }.GetEncoded();
         var authenticatorData = new AuthenticatorData
         {
             RpIdHash = HashHelper.Sha256(Encoding.UTF8.GetBytes(options.RpId ?? string.Empty)),

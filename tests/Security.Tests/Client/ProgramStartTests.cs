@@ -1,43 +1,25 @@
-using System.Diagnostics;
-using System.Text;
-
 namespace Security.Tests.Client;
 
 /// <summary>
-/// The program as the README starts it: Program.Main on the Mac host stand-in, with the SoftHSM card.
+/// The program as the README starts it: Program.Main on the Mac host stand-in, with the SoftHSM card
+/// and the server stand-in.
 /// </summary>
 public class ProgramStartTests
 {
     [Fact]
     public void MainPageShowsTheCardHolderAndQuitEnds()
     {
-        var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "AuthenticationClient.dll"))
-        {
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            WorkingDirectory = AppContext.BaseDirectory
-        };
-        start.Environment["MACHOST_DATA"] = Directory.CreateTempSubdirectory().FullName;
-        using var program = Process.Start(start)!;
-        var output = new StringBuilder();
-        var holderShown = new ManualResetEventSlim();
-        program.OutputDataReceived += (_, line) =>
-        {
-            lock (output) output.AppendLine(line.Data);
-            if (line.Data?.Contains("Anna Andersson") == true) holderShown.Set();
-        };
-        program.BeginOutputReadLine();
+        using var program = new ProgramDriver();
 
-        var shown = holderShown.Wait(TimeSpan.FromSeconds(60));
-        program.StandardInput.WriteLine("quit");
-        var ended = program.WaitForExit(20000);
-        if (!ended) program.Kill(true);
-
-        lock (output)
+        var main = program.WaitFor(screen =>
         {
-            Assert.True(shown, output.ToString());
-            Assert.Contains("==== Jalvetor eID ====", output.ToString());
-        }
-        Assert.True(ended);
+            if (screen.StartsWith("==== ShowMessagesPage")) program.Send($"tap {ProgramDriver.Number(screen, "Stäng")}");
+            if (screen.StartsWith("==== RegisterCardPage")) program.Send(screen.Contains("(entry) \n") ? "type 1 123456" : $"tap {ProgramDriver.Number(screen, "Legitimera")}");
+            if (screen.StartsWith("==== AuthenticationPage")) program.Send($"tap {ProgramDriver.Number(screen, "Avbryt")}");
+            return screen.StartsWith("==== Jalvetor eID ====") && screen.Contains("Anna Andersson");
+        }, 60);
+
+        Assert.Contains("197001011234", main);
+        Assert.True(program.Quit());
     }
 }

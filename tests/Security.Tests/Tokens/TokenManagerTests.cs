@@ -17,7 +17,8 @@ using Tokens.Models;
 namespace Security.Tests.Tokens;
 
 /// <summary>
-/// The SoftHSM card that stubs/card/setup-card.sh makes, through TokenManager as the app uses it.
+/// The SoftHSM card that stubs/card/setup-card.sh makes, through TokenManager as the app sets it up
+/// (the local configuration that MauiProgram registers).
 /// </summary>
 public class TokenManagerTests
 {
@@ -31,7 +32,7 @@ public class TokenManagerTests
         var manager = TokenManager.Instance;
         if (!manager.IsInitialized())
         {
-            manager.Initialize(new CardConfiguration());
+            manager.Initialize(TestApp.Get<ILocalConfigurationService>());
         }
         return Assert.Single(manager.GetAvailableTokens(refresh: true));
     }
@@ -143,28 +144,4 @@ public class TokenManagerTests
             card.Logout(PinType.Authentication);
         }
     }
-}
-
-/// <summary>The card settings the app's local configuration holds.</summary>
-public class CardConfiguration : ILocalConfigurationService
-{
-    public List<string> Pkcs11LibraryPaths => new() { "/usr/lib/softhsm/libsofthsm2.so" };
-    public List<string> TokenImplementations => new() { $"{SoftToken.ATR};Tokens;Tokens.Implementations.SoftToken" };
-    public bool Use64BitCKULong => false;
-    public bool MinimizeOnClose => false;
-    public string AuthenticationBaseUrl => "";
-    public string CardMgmtBaseUrl => "";
-    public string RegistrySubKey => "";
-    public List<string> ConfigurationSigners => new();
-    public string JalvetorTestUrl => "";
-    public string JalvetorPortalUrl => "";
-    public string JalvetorMyPagesUrl => "";
-    public string JalvetorUserGuideUrl => "";
-    public string JalvetorLicenseUrl => "";
-    public string JalvetorInfoPinLockedUrl => "";
-    public bool EnableCardMgmt => false;
-    public string ExtensionsOverride => "";
-    public bool UseConfigurationFile => false;
-    public string ConfigurationName => "";
-    public bool SwitchActiveEnvironmentSettings(string environmentName) => false;
 }
