@@ -16,7 +16,7 @@ public class Screen(Host host, TextReader input, TextWriter output)
     private List<Item> menu = new();
     private string shown = string.Empty;
 
-    private record Item(string Text, Action<string> Act);
+    private record Item(string Text, Action<string> Act, bool TakesText = false);
 
     private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ScrollView, object> ShownScrollViews = new();
 
@@ -49,7 +49,11 @@ public class Screen(Host host, TextReader input, TextWriter output)
         switch (parts[0])
         {
             case "tap": Pick(items, parts).Act(string.Empty); break;
-            case "type": Pick(items, parts).Act(parts.Length > 2 ? parts[2] : string.Empty); break;
+            case "type":
+                var entry = Pick(items, parts);
+                if (!entry.TakesText) throw new InvalidOperationException($"item {parts[1]} takes no text");
+                entry.Act(parts.Length > 2 ? parts[2] : string.Empty);
+                break;
             case "menu": Pick(menu, parts).Act(string.Empty); break;
             case "back": host.AppDelegate.Window.Page?.SendBackButtonPressed(); break;
             case "open": host.AppDelegate.OpenUrl(UIKit.UIApplication.SharedApplication, new NSUrl(line[5..].Trim()), new NSDictionary()); break;
@@ -144,7 +148,7 @@ public class Screen(Host host, TextReader input, TextWriter output)
                 Add(items, text, $"(button) {imageButton.AutomationId ?? (imageButton.Source as FileImageSource)?.File}{disabled}", _ => ((IButtonController)imageButton).SendClicked());
                 return;
             case Entry entry:
-                Add(items, text, $"(entry) {entry.Text}{disabled}", value => entry.Text = value);
+                Add(items, text, $"(entry) {entry.Text}{disabled}", value => entry.Text = value, takesText: true);
                 return;
         }
         if (element is ScrollView scrollView && !ShownScrollViews.TryGetValue(scrollView, out _))
@@ -165,9 +169,9 @@ public class Screen(Host host, TextReader input, TextWriter output)
         }
     }
 
-    private static void Add(List<Item> items, StringBuilder text, string description, Action<string> act)
+    private static void Add(List<Item> items, StringBuilder text, string description, Action<string> act, bool takesText = false)
     {
-        items.Add(new Item(description, act));
+        items.Add(new Item(description, act, takesText));
         text.AppendLine($"[{items.Count}] {description}");
     }
 }

@@ -1,5 +1,9 @@
+using Common.Services;
 using MacHost;
 using Microsoft.Extensions.DependencyInjection;
+using Tokens.Implementations;
+using Tokens.Models;
+using Tokens.Services;
 
 namespace Security.Tests;
 
@@ -24,4 +28,20 @@ public static class TestApp
     public static T Run<T>(Func<Task<T>> work) => Host.Invoke(work).GetAwaiter().GetResult();
 
     public static void Run(Func<Task> work) => Host.Invoke(work).GetAwaiter().GetResult();
+
+    /// <summary>The card as the app's card service lists it now (on the UI loop, where the app lists it too), with the server's configuration (PIN lengths) stored.</summary>
+    public static TokenInfo Card()
+    {
+        Get<IPreferencesService>().SetConfigurationHashAsync(string.Empty).GetAwaiter().GetResult();
+        Get<IConfigurationService>().GetConfigurationAsync().GetAwaiter().GetResult();
+        var cards = Get<ICardManagementService>();
+        var token = Host.Invoke(() =>
+        {
+            if (!cards.IsInitialized) cards.Initialize();
+            return Assert.Single(cards.GetAvailableTokens(true));
+        });
+        return new TokenInfo { Token = token, TokenSerialNumber = token.GetSerialNumber() };
+    }
+
+    public static Page CurrentPage => Host.Invoke(() => Shell.Current.CurrentPage);
 }

@@ -27,14 +27,18 @@ public class TokenManagerTests
 
     private static SecureString Secure(string value) => SecureStringHelper.ToSecureString(value);
 
+    /// <summary>The card, listed anew on the app's UI loop, where the app lists it too.</summary>
     public static IToken Card()
     {
         var manager = TokenManager.Instance;
-        if (!manager.IsInitialized())
+        return TestApp.Host.Invoke(() =>
         {
-            manager.Initialize(TestApp.Get<ILocalConfigurationService>());
-        }
-        return Assert.Single(manager.GetAvailableTokens(refresh: true));
+            if (!manager.IsInitialized())
+            {
+                manager.Initialize(TestApp.Get<ILocalConfigurationService>());
+            }
+            return Assert.Single(manager.GetAvailableTokens(refresh: true));
+        });
     }
 
     private static CKR Code(Action action) => Assert.Throws<Pkcs11Exception>(action).RV;
