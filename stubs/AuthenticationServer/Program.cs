@@ -130,7 +130,7 @@ app.MapPost("/api/ra/v1/activate", async (HttpRequest request) =>
     {
         return Error(400, "The registration data could not be validated", 1119);
     }
-    if (!IssuedByAuthority(certificate) || CertificateHelperPersonId(certificate) != personId)
+    if (!IssuedByAuthority(certificate) || CertificateHelperPersonId(certificate) != personId || revoked.ContainsKey(certificate.Thumbprint.ToLowerInvariant()))
     {
         return Error(400, "The certificate could not be registered", 1112);
     }

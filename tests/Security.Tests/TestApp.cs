@@ -44,4 +44,18 @@ public static class TestApp
     }
 
     public static Page CurrentPage => Host.Invoke(() => Shell.Current.CurrentPage);
+
+    /// <summary>
+    /// The main page's view model once the start-up has read the card, with the app back on the
+    /// main page.
+    /// </summary>
+    public static AuthenticationClient.ViewModels.MainViewModel Main()
+    {
+        var main = Get<AuthenticationClient.ViewModels.MainViewModel>();
+        var deadline = DateTime.Now.AddSeconds(30);
+        while ((main.ActiveTokenInfo == null || main.IsBusy) && DateTime.Now < deadline) Thread.Sleep(100);
+        Run(() => Shell.Current.Navigation.PopToRootAsync());
+        Thread.Sleep(300);
+        return main;
+    }
 }

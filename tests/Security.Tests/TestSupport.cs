@@ -1,5 +1,7 @@
 using Common.Helpers;
 using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -58,4 +60,28 @@ public class FakeHttpClientHelper(Func<HttpRequestMessage, HttpResponseMessage> 
 
     public static HttpResponseMessage Json(HttpStatusCode code, string json) =>
         new(code) { Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
+}
+
+/// <summary>The relying party's side of the server stand-in, and what it shows of its state.</summary>
+public static class RelyingParty
+{
+    public const string Server = "http://127.0.0.1:5123";
+    private static readonly HttpClient Http = new() { BaseAddress = new Uri(Server) };
+
+    public static (string OrderRef, string AutoStartToken) CreateOrder(string personIdentifier, string organization, string message, bool sign = false)
+    {
+        var response = Http.PostAsync("/rp/v1/orders", JsonContent.Create(new { personIdentifier, organization, message, sign })).Result;
+        var order = JsonNode.Parse(response.Content.ReadAsStringAsync().Result)!;
+        return ((string)order["orderRef"]!, (string)order["autoStartToken"]!);
+    }
+
+    public static string OrderStatus(string orderRef) => (string)JsonNode.Parse(Http.GetStringAsync($"/rp/v1/orders/{orderRef}").Result)!["status"]!;
+
+    public static List<string> Credentials(string personIdentifier) =>
+        JsonNode.Parse(Http.GetStringAsync($"/rp/v1/credentials?personIdentifier={personIdentifier}").Result)!.AsArray().Select(c => (string)c!["credentialId"]!).ToList();
+
+    public static void DeleteCredentials(string personIdentifier) => Http.DeleteAsync($"/rp/v1/credentials?personIdentifier={personIdentifier}").Wait();
+
+    public static void Revoke(X509Certificate2 certificate, bool revoked = true) =>
+        (revoked ? Http.PostAsync($"/rp/v1/revocations/{certificate.Thumbprint}", null) : Http.DeleteAsync($"/rp/v1/revocations/{certificate.Thumbprint}")).Wait();
 }
