@@ -23,10 +23,11 @@ public static class Essentials
     public static NetworkAccess NetworkAccess { get; set; } = NetworkInterface.GetAllNetworkInterfaces()
         .Any(i => i.OperationalStatus == OperationalStatus.Up && i.NetworkInterfaceType != NetworkInterfaceType.Loopback) ? NetworkAccess.Internet : NetworkAccess.Local;
 
-    public static void Install()
+    /// <summary>Sets up Essentials for the app whose assembly is given.</summary>
+    public static void Install(Assembly appAssembly)
     {
         Set(typeof(DeviceInfo), "SetCurrent", new Device());
-        Set(typeof(AppInfo), "SetCurrent", new App());
+        Set(typeof(AppInfo), "SetCurrent", new App(appAssembly.GetName()));
         Set(typeof(Preferences), "SetDefault", new FilePreferences());
         Set(typeof(SecureStorage), "SetDefault", new FileSecureStorage());
         Set(typeof(Connectivity), "SetCurrent", new HostConnectivity());
@@ -48,9 +49,8 @@ public static class Essentials
         public DeviceType DeviceType => DeviceType.Physical;
     }
 
-    private class App : IAppInfo
+    private class App(AssemblyName Entry) : IAppInfo
     {
-        private static readonly AssemblyName Entry = (Assembly.GetEntryAssembly() ?? typeof(App).Assembly).GetName();
         public string PackageName => Entry.Name!;
         public string Name => Entry.Name!;
         public string VersionString => Entry.Version!.ToString(3);

@@ -42,7 +42,7 @@ public class Host : SynchronizationContext, IDispatcher, IDispatcherProvider
         host.Invoke(() =>
         {
             DispatcherProvider.SetCurrent(host);
-            Essentials.Install();
+            Essentials.Install(delegateType.Assembly);
             host.AppDelegate = (MauiUIApplicationDelegate)Activator.CreateInstance(delegateType)!;
             host.AppDelegate.FinishedLaunching(UIKit.UIApplication.SharedApplication, new Foundation.NSDictionary());
         });

@@ -49,6 +49,15 @@ public partial class ActiveJalvetorViewModel : BaseViewModel, IQueryAttributable
         });
     }
 
+    /// <summary>
+    /// A card picked in the list of connected cards: its credentials are listed and, being another
+    /// card, it is sent on as the app's active card.
+    /// </summary>
+    partial void OnActiveTokenInfoChanged(TokenInfo value)
+    {
+        _ = InitializeAsync();
+    }
+
     private async void ProcessTokenChanged(TokenInfo selectedToken)
     {
         logger.LogDebug("AppActiveTokenChangedMessage: ActiveToken changed");

@@ -202,10 +202,15 @@ public partial class MainViewModel : BaseViewModel
         await CheckPendingRequestsAsync();
     }
 
-    /// <summary>A card's certificates per PIN type, their statuses from the server and the holder's name.</summary>
+    /// <summary>
+    /// A card's certificates per PIN type (those for non-repudiation under the signature PIN, the
+    /// others under the authentication PIN, as a card that serves both PIN types lists them all for
+    /// each), their statuses from the server and the holder's name.
+    /// </summary>
     private async Task<TokenInfo> CreateTokenInfoAsync(IToken token)
     {
-        var certificates = token.GetSupportedPINTypes().ToDictionary(pinType => pinType, token.GetCertificates);
+        var certificates = token.GetSupportedPINTypes().ToDictionary(pinType => pinType,
+            pinType => token.GetCertificates(pinType).Where(certificate => IsSignatureCertificate(certificate) == (pinType == PinType.Signature)).ToList());
         var all = Distinct(certificates.Values.SelectMany(list => list));
         return new TokenInfo
         {
@@ -216,6 +221,9 @@ public partial class MainViewModel : BaseViewModel
             PersonDisplayName = all.Count == 0 ? string.Empty : CertificateHelper.GetCommonName(all[0])
         };
     }
+
+    private static bool IsSignatureCertificate(X509Certificate2 certificate) =>
+        certificate.Extensions.OfType<X509KeyUsageExtension>().Any(usage => usage.KeyUsages.HasFlag(X509KeyUsageFlags.NonRepudiation));
 
     private static List<X509Certificate2> Distinct(IEnumerable<X509Certificate2> certificates) =>
         certificates.DistinctBy(certificate => certificate.Thumbprint).ToList();

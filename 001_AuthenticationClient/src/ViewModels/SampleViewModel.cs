@@ -263,7 +263,7 @@ namespace AuthenticationClient.ViewModels
 
                 // Only the first available token is passed on. The two parameter names are the
                 // keys under which the token and the certificate list reach the registration page.
-                var parameters = new NavigationParameters("activeTokenInfo", availableTokens[0]);
+                var parameters = new NavigationParameters("activeTokenInfo", new Tokens.Models.TokenInfo { Token = availableTokens[0], TokenSerialNumber = availableTokens[0].GetSerialNumber() });
                 parameters.AddParameter("unregCert", certs);
                 try
                 {

@@ -53,7 +53,7 @@ public class RegistrationAndAuthenticationTests
         });
 
         Assert.IsType<MainPage>(TestApp.CurrentPage);
-        Assert.Equal(main.ActiveTokenInfo!.Certificates![PinType.Authentication].Select(c => Base64Helper.Base64UrlEncode(HashHelper.Sha256(c.RawData))).Order(), RelyingParty.Credentials(Person).Order());
+        Assert.Equal(main.ActiveTokenInfo!.Certificates!.Values.SelectMany(list => list).Select(c => Base64Helper.Base64UrlEncode(HashHelper.Sha256(c.RawData))).Order(), RelyingParty.Credentials(Person).Order());
     }
 
     [Fact]
