@@ -27,6 +27,7 @@ namespace Microsoft.Maui
             Services = mauiApp.Services;
             Application = Services.GetRequiredService<IApplication>();
             var context = new MauiContext(Services);
+            ((Element)Application).Handler = new ApplicationStandInHandler(context);
             Window = (Window)Application.CreateWindow(new ActivationState(context));
             Window.Handler = new WindowStandInHandler(context);
             if (Window.Page is Shell shell)
@@ -41,6 +42,18 @@ namespace Microsoft.Maui
 
         public virtual void BuildMenu(IUIMenuBuilder builder)
         {
+        }
+
+        /// <summary>The application's handler: quitting the app ("Terminate", the command Application.Quit sends) ends the process, as the system does.</summary>
+        private class ApplicationStandInHandler : ElementHandler<IApplication, object>
+        {
+            public ApplicationStandInHandler(IMauiContext context)
+                : base(new PropertyMapper<IApplication>(), new CommandMapper<IApplication, ApplicationStandInHandler> { ["Terminate"] = (_, _, _) => Environment.Exit(0) })
+            {
+                SetMauiContext(context);
+            }
+
+            protected override object CreatePlatformElement() => new();
         }
 
         /// <summary>A handler with no native window; it carries the MauiContext for the window's pages.</summary>
