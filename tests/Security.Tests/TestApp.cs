@@ -53,7 +53,12 @@ public static class TestApp
     {
         var main = Get<AuthenticationClient.ViewModels.MainViewModel>();
         var deadline = DateTime.Now.AddSeconds(30);
-        while ((main.ActiveTokenInfo == null || main.IsBusy) && DateTime.Now < deadline) Thread.Sleep(100);
+        while ((main.IsBusy || (main.ActiveTokenInfo == null && main.CurrentMessageState == AuthenticationClient.Helpers.GenericMessageState.None)) && DateTime.Now < deadline) Thread.Sleep(100);
+        if (main.ActiveTokenInfo == null)
+        {
+            // An earlier test's card work (an unblock closes every session) may have made the last read fail.
+            Run(() => main.RefreshCommand.ExecuteAsync(null));
+        }
         Run(() => Shell.Current.Navigation.PopToRootAsync());
         Thread.Sleep(300);
         return main;

@@ -50,12 +50,15 @@ public partial class ActiveJalvetorViewModel : BaseViewModel, IQueryAttributable
     }
 
     /// <summary>
-    /// A card picked in the list of connected cards: its credentials are listed and, being another
-    /// card, it is sent on as the app's active card.
+    /// A card picked in the list of connected cards (another one than the page was opened with):
+    /// its credentials are listed and it is sent on as the app's active card.
     /// </summary>
     partial void OnActiveTokenInfoChanged(TokenInfo value)
     {
-        _ = InitializeAsync();
+        if (HasTokenChanged && ConnectedTokens?.Contains(value) == true)
+        {
+            _ = InitializeAsync();
+        }
     }
 
     private async void ProcessTokenChanged(TokenInfo selectedToken)

@@ -73,7 +73,7 @@ public class ScreensTests
             TestApp.Run(async () =>
             {
                 vm.ApplyQueryAttributes(new Dictionary<string, object> { ["activeTokenInfo"] = active, ["connectedTokens"] = new List<TokenInfo> { active, other } });
-                await vm.InitializeAsync();
+                await Task.Delay(300);
                 Assert.Equal(2, vm.TokenContent.Count);
                 Assert.All(vm.TokenContent, c =>
                 {
@@ -113,9 +113,9 @@ public class ScreensTests
             Assert.Equal(("3 / 3", true, false, "Rubrik 3"), (vm.UserMessageNavString, vm.UserMessageCanScrollBackward, vm.UserMessageCanScrollForward, vm.CurrentUserMessage.Title));
             vm.CurrentUserMessage.DoNotShow = true;
             await vm.CloseAsync();
+            Assert.Single(Shell.Current.Navigation.NavigationStack);
         });
 
-        Assert.IsType<MainPage>(TestApp.CurrentPage);
         var helper = new global::Common.Helpers.UserMessageHelper(TestApp.Get<IPreferencesService>());
         Assert.Equal(new[] { "Rubrik 1", "Rubrik 2" }, helper.FilterMessagesAsync(card.TokenSerialNumber, messages).Result.Select(m => m.Title));
         Assert.Equal(3, helper.FilterMessagesAsync("another card", messages).Result.Count);

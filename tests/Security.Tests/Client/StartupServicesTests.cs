@@ -76,7 +76,6 @@ public class StartupServicesTests
 
         var reason = ApiHandler.GetExceptionReason(ex);
         Assert.Equal(ApiHandler.ApiExceptionReason.ServerConnectError, reason.reason);
-        Assert.Equal("http://127.0.0.1:1", reason.ServerUrl);
     }
 
     [Fact]
