@@ -15,7 +15,7 @@ public class AuthenticationServiceTests
     [Fact]
     public async Task SessionExtensionsAndTransactionIdAreRead()
     {
-        ApiHandler.NationalAuthenticationServerUrl = "http://127.0.0.1:1";
+        ApiHandler.NationalAuthenticationServerUrl = RelyingParty.Server;
         var options = "{\"challenge\":\"AQID\",\"rpId\":\"127.0.0.1\",\"extensions\":{"
             + $"\"oobauth\":\"{Encoded("{\"organization\":\"Bank\",\"message\":\"Log in\"}")}\","
             + $"\"oobsign\":\"{Encoded("{\"organization\":\"Bank\",\"message\":\"Sign\"}")}\","
@@ -40,7 +40,7 @@ public class AuthenticationServiceTests
     [Fact]
     public async Task CheckResultsForMissingRegistrationAndNoSession()
     {
-        ApiHandler.NationalAuthenticationServerUrl = "http://127.0.0.1:1";
+        ApiHandler.NationalAuthenticationServerUrl = RelyingParty.Server;
         var missing = new AuthenticationService(new FakeHttpClientHelper(_ => FakeHttpClientHelper.Json(HttpStatusCode.Forbidden,
             """{"messages":["missing"],"subStatus":{"code":1201,"values":["id1","id2"]}}""")), null, NullLogger.Instance);
         var none = new AuthenticationService(new FakeHttpClientHelper(_ => new HttpResponseMessage(HttpStatusCode.NoContent)), null, NullLogger.Instance);
