@@ -16,6 +16,9 @@ public static class TestApp
 {
     private static readonly Lazy<Host> StartedHost = new(() =>
     {
+        // The view models start their initialisation on the thread pool; tests that wait on the UI
+        // loop must not leave it short of threads.
+        ThreadPool.SetMinThreads(32, 32);
         Environment.SetEnvironmentVariable("MACHOST_DATA", Directory.CreateTempSubdirectory().FullName);
         return Host.Start(typeof(AuthenticationClient.AppDelegate));
     });
@@ -60,6 +63,9 @@ public static class TestApp
             Run(() => main.RefreshCommand.ExecuteAsync(null));
         }
         Run(() => Shell.Current.Navigation.PopToRootAsync());
+        // The main page appears again and reads the card: that is let finish.
+        Thread.Sleep(100);
+        while (main.IsBusy && DateTime.Now < deadline) Thread.Sleep(50);
         Thread.Sleep(300);
         return main;
     }

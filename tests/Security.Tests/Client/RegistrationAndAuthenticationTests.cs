@@ -23,10 +23,13 @@ public class RegistrationAndAuthenticationTests
     private static RegisterCardViewModel RegistrationPage(MainViewModel main)
     {
         RelyingParty.DeleteCredentials(Person);
+        var vm = TestApp.Get<RegisterCardViewModel>();
+        TestApp.Host.Invoke(() => vm.CurrentMessageState = GenericMessageState.None);
         TestApp.Run(() => main.CheckPendingRequestsAsync());
         Assert.IsType<RegisterCardPage>(TestApp.CurrentPage);
-        Thread.Sleep(300);
-        return TestApp.Get<RegisterCardViewModel>();
+        // The page's initialisation, which navigation starts in the background, is let finish.
+        for (int i = 0; i < 50 && vm.CurrentMessageState != GenericMessageState.RegCardStart; i++) Thread.Sleep(100);
+        return vm;
     }
 
     private static void EnterPin(RegisterCardViewModel vm, string pin)

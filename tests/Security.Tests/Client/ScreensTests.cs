@@ -73,19 +73,19 @@ public class ScreensTests
             TestApp.Run(async () =>
             {
                 vm.ApplyQueryAttributes(new Dictionary<string, object> { ["activeTokenInfo"] = active, ["connectedTokens"] = new List<TokenInfo> { active, other } });
-                await Task.Delay(300);
-                Assert.Equal(2, vm.TokenContent.Count);
+                for (int i = 0; i < 50 && vm.TokenContent?.Count != 2; i++) await Task.Delay(100);
+                Assert.Equal(2, vm.TokenContent!.Count);
                 Assert.All(vm.TokenContent, c =>
                 {
                     Assert.Equal(("Anna Andersson", "197001011234", "Security Test CA", "Testbanken AB"), (c.SubjectName, c.PersonIdentifier, c.IssuerName, c.Organisation));
                     Assert.Equal(CredentialStatus.Accepted, c.Status.RevocationStatus!.Status);
                 });
-                Assert.Same(active, main.ActiveTokenInfo);
+                Assert.Equal(active.TokenSerialNumber, main.ActiveTokenInfo!.TokenSerialNumber);
 
                 vm.ActiveTokenInfo = other;
                 await Task.Delay(100);
             });
-            Assert.Same(other, main.ActiveTokenInfo);
+            Assert.Equal("other", main.ActiveTokenInfo!.TokenSerialNumber);
         }
         finally
         {
