@@ -99,7 +99,9 @@ public partial class ActiveJalvetorViewModel : BaseViewModel, IQueryAttributable
 
         if (activeTokenInfo != null)
         {
-            TokenContent = new List<CredentialInfo>();
+            // Built apart and then set, so the page is told of the whole list and two runs at
+            // once cannot add to the same list.
+            var content = new List<CredentialInfo>();
 
             foreach (var certs in activeTokenInfo.Certificates!)
             {
@@ -111,7 +113,7 @@ public partial class ActiveJalvetorViewModel : BaseViewModel, IQueryAttributable
                     activeTokenInfo.CertificateStatuses?.TryGetValue(c.Thumbprint.ToLower(), out status);
 
 
-                    tokenContent.AddRange(new[]
+                    content.AddRange(new[]
                     {
                         new CredentialInfo
                         {
@@ -127,6 +129,7 @@ public partial class ActiveJalvetorViewModel : BaseViewModel, IQueryAttributable
                     });
                 }
             }
+            TokenContent = content;
         }
     }
 }
