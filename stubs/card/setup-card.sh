@@ -3,12 +3,13 @@
 # pcscd, pkcs11-tool, openssl; the libdl.so link that Pkcs11Interop looks for) and makes a fresh
 # SoftHSM token that serves both PIN types: user PIN, SO PIN as the PUK, RSA keys with CKA_ID 'B'
 # (authentication) and '#' (signature), and their certificates issued by the test CA kept here.
+# Optional arguments: the token label, the holder's name and personal id (another card beside it).
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
-label="eID authentication signature"
+label=${1:-"eID authentication signature"}
 pin=123456
 puk=12345678
-subject="/CN=Anna Andersson/O=Testbanken AB/serialNumber=197001011234/C=SE"  # with OU=<key name>, as the card finds a certificate by subject and issuer
+subject="/CN=${2:-Anna Andersson}/O=Testbanken AB/serialNumber=${3:-197001011234}/C=SE"  # with OU=<key name>, as the card finds a certificate by subject and issuer
 module=/usr/lib/softhsm/libsofthsm2.so
 
 need=()
