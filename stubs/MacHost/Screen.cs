@@ -1,6 +1,6 @@
 // Stand-in for the screen and the hands: prints the current page (title, visible texts, the buttons,
-// entries and tappable items numbered, the menu bar) whenever it changes, and carries out typed
-// commands: tap N, type N text, menu N, back, open URL, quit.
+// entries, tappable views and list rows numbered, the menu bar) whenever it changes, and carries out
+// typed commands: tap N, type N text, menu N, back, open URL, quit.
 using System.Text;
 using Foundation;
 using Microsoft.Maui;
@@ -19,6 +19,9 @@ public class Screen(Host host, TextReader input, TextWriter output)
     private record Item(string Text, Action<string> Act, bool TakesText = false);
 
     private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ScrollView, object> ShownScrollViews = new();
+
+    /// <summary>What a click on a view does to its tap gesture: the command and the Tapped handlers.</summary>
+    private static readonly System.Reflection.MethodInfo SendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
 
     public void Run()
     {
@@ -131,13 +134,13 @@ public class Screen(Host host, TextReader input, TextWriter output)
     {
         if (element is VisualElement visual && !visual.IsVisible) return;
         string disabled = element is VisualElement { IsEnabled: false } ? " (disabled)" : string.Empty;
+        var tap = (element as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
         switch (element)
         {
             case Label label:
                 var labelText = label.Text ?? string.Concat(label.FormattedText?.Spans.Select(s => s.Text) ?? []);
-                var tap = label.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
                 if (tap != null)
-                    Add(items, text, $"(link) {labelText}", _ => { if (tap.Command?.CanExecute(tap.CommandParameter) == true) tap.Command.Execute(tap.CommandParameter); });
+                    Add(items, text, $"(link) {labelText}", _ => SendTapped.Invoke(tap, [label, null]));
                 else if (!string.IsNullOrWhiteSpace(labelText))
                     text.AppendLine("    " + labelText);
                 return;
@@ -150,6 +153,20 @@ public class Screen(Host host, TextReader input, TextWriter output)
             case Entry entry:
                 Add(items, text, $"(entry) {entry.Text}{disabled}", value => entry.Text = value, takesText: true);
                 return;
+            case ListView list:
+                // Each row as the list shows it; a click on one selects it.
+                var rows = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
+                for (int i = 0; i < rows.Count; i++)
+                {
+                    var (row, cell, rowText) = (i, rows[i], new StringBuilder());
+                    Walk(((ViewCell)cell).View, rowText, new());
+                    Add(items, text, $"(row) {rowText.ToString().Trim()}", _ => list.NotifyRowTapped(row, cell));
+                }
+                return;
+        }
+        if (tap != null)
+        {
+            Add(items, text, $"(tap){disabled}", _ => SendTapped.Invoke(tap, [element, null]));
         }
         if (element is ScrollView scrollView && !ShownScrollViews.TryGetValue(scrollView, out _))
         {

@@ -1,4 +1,5 @@
 using AuthenticationClient;
+using AuthenticationClient.Helpers.Controls;
 using AuthenticationClient.Services;
 using AuthenticationClient.ViewModels;
 using AuthenticationClient.Views;
@@ -62,17 +63,20 @@ public class ScreensTests
     }
 
     [Fact]
-    public void ActiveCardCredentialsAreListedAndAnotherCardBecomesActive()
+    public void ActiveCardCredentialsAreListedAndAnotherCardIsPickedInTheDropdown()
     {
         var main = TestApp.Main();
         var active = main.ActiveTokenInfo!;
         var other = new TokenInfo { Token = active.Token, TokenSerialNumber = "other", Certificates = active.Certificates, CertificateStatuses = new(), PersonDisplayName = "Other Holder" };
+        var settings = TestApp.Get<SettingsViewModel>();
         var vm = TestApp.Get<ActiveJalvetorViewModel>();
         try
         {
             TestApp.Run(async () =>
             {
-                vm.ApplyQueryAttributes(new Dictionary<string, object> { ["activeTokenInfo"] = active, ["connectedTokens"] = new List<TokenInfo> { active, other } });
+                settings.ApplyQueryAttributes(new Dictionary<string, object> { [SettingsPage.ActiveTokenInfoParameter] = active, [SettingsPage.ConnectedTokensParameter] = new List<TokenInfo> { active, other } });
+                await settings.GoToActiveJalvetorPageCommand.ExecuteAsync(null);
+                var page = Assert.IsType<ActiveJalvetorPage>(Shell.Current.CurrentPage);
                 for (int i = 0; i < 50 && vm.TokenContent?.Count != 2; i++) await Task.Delay(100);
                 Assert.Equal(2, vm.TokenContent!.Count);
                 Assert.All(vm.TokenContent, c =>
@@ -82,8 +86,12 @@ public class ScreensTests
                 });
                 Assert.Equal(active.TokenSerialNumber, main.ActiveTokenInfo!.TokenSerialNumber);
 
-                vm.ActiveTokenInfo = other;
-                await Task.Delay(100);
+                await page.GetVisualTreeDescendants().OfType<DropdownControl>().Single().ToggleDropdownCommand.ExecuteAsync(null);
+                var list = Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<ListView>().Single();
+                list.NotifyRowTapped(1);
+                for (int i = 0; i < 50 && Shell.Current.CurrentPage != page; i++) await Task.Delay(100);
+                Assert.Same(page, Shell.Current.CurrentPage);
+                Assert.Same(other, vm.ActiveTokenInfo);
             });
             Assert.Equal("other", main.ActiveTokenInfo!.TokenSerialNumber);
         }
