@@ -48,6 +48,9 @@ bool IssuedByAuthority(X509Certificate2 certificate)
 }
 bool Verifies(X509Certificate2 certificate, byte[] authenticatorData, byte[] clientData, byte[] signature) =>
     certificate.GetRSAPublicKey()!.VerifyData(authenticatorData.Concat(SHA256.HashData(clientData)).ToArray(), signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+// A sign order allows the signature credentials (non-repudiation), any other order the authentication ones.
+bool ForSigning(X509Certificate2 certificate) =>
+    certificate.Extensions.OfType<X509KeyUsageExtension>().Any(usage => usage.KeyUsages.HasFlag(X509KeyUsageFlags.NonRepudiation));
 (string challenge, string origin, string type) ReadClientData(byte[] clientData)
 {
     var node = JsonNode.Parse(clientData)!;
@@ -173,7 +176,7 @@ app.MapPost("/api/auth/v1/start", async (HttpRequest request) =>
         ["challenge"] = order.Challenge,
         ["timeout"] = 180000,
         ["rpId"] = request.Host.Host,
-        ["allowCredentials"] = new JsonArray(ids.Where(id => credentials[id].PersonId == order.PersonId).Select(id => (JsonNode?)new JsonObject { ["type"] = "public-key", ["id"] = id }).ToArray()),
+        ["allowCredentials"] = new JsonArray(ids.Where(id => credentials[id].PersonId == order.PersonId && ForSigning(credentials[id].Certificate) == order.Sign).Select(id => (JsonNode?)new JsonObject { ["type"] = "public-key", ["id"] = id }).ToArray()),
         ["userVerification"] = "required",
         ["extensions"] = new JsonObject
         {

@@ -75,7 +75,12 @@ public static class RelyingParty
         return ((string)order["orderRef"]!, (string)order["autoStartToken"]!);
     }
 
-    public static string OrderStatus(string orderRef) => (string)JsonNode.Parse(Http.GetStringAsync($"/rp/v1/orders/{orderRef}").Result)!["status"]!;
+    public static string OrderStatus(string orderRef) => (string)Order(orderRef)["status"]!;
+
+    /// <summary>The certificate a completed order was signed with.</summary>
+    public static string OrderCertificate(string orderRef) => (string)Order(orderRef)["certificate"];
+
+    private static JsonNode Order(string orderRef) => JsonNode.Parse(Http.GetStringAsync($"/rp/v1/orders/{orderRef}").Result)!;
 
     public static List<string> Credentials(string personIdentifier) =>
         JsonNode.Parse(Http.GetStringAsync($"/rp/v1/credentials?personIdentifier={personIdentifier}").Result)!.AsArray().Select(c => (string)c!["credentialId"]!).ToList();

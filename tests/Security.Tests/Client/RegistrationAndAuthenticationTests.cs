@@ -173,11 +173,12 @@ public class RegistrationAndAuthenticationTests
         });
 
         Assert.Equal("complete", RelyingParty.OrderStatus(order.OrderRef));
+        Assert.Equal(Convert.ToBase64String(main.ActiveTokenInfo!.Certificates![PinType.Authentication][0].RawData), RelyingParty.OrderCertificate(order.OrderRef));
         Assert.IsType<MainPage>(TestApp.CurrentPage);
     }
 
     [Fact]
-    public void SignOrderIsCancelledAndNothingIsLeft()
+    public void SignOrderIsSignedWithTheSignatureCertificateOrCancelled()
     {
         var main = TestApp.Main();
         Register(main.ActiveTokenInfo!);
@@ -185,6 +186,16 @@ public class RegistrationAndAuthenticationTests
         var vm = AuthenticationPageFor(main, order, throughAppLink: false);
 
         Assert.Equal("Underskrift begärd av", vm.AuthSignOrganizationHeader);
+        TestApp.Run(async () =>
+        {
+            EnterPin(vm, Pin);
+            await ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)vm.AuthenticateCommand).ExecuteAsync(null);
+        });
+        Assert.Equal("complete", RelyingParty.OrderStatus(order.OrderRef));
+        Assert.Equal(Convert.ToBase64String(main.ActiveTokenInfo!.Certificates![PinType.Signature][0].RawData), RelyingParty.OrderCertificate(order.OrderRef));
+
+        order = RelyingParty.CreateOrder(Person, "Testbanken AB", "Skriv under avtalet", sign: true);
+        vm = AuthenticationPageFor(main, order, throughAppLink: false);
         TestApp.Run(() => vm.CancelProcessingCommand.ExecuteAsync(null));
 
         Assert.Equal("cancelled", RelyingParty.OrderStatus(order.OrderRef));
