@@ -130,7 +130,7 @@ public class ApiAuthentication : ApiHandler
             default:
                 {
                     var content = await response.Content.ReadAsStringAsync();
-                    ExtendedApiError? serverError = JsonSerializer.Deserialize<ExtendedApiError>(content);
+                    ExtendedApiError? serverError = string.IsNullOrEmpty(content) ? null : JsonSerializer.Deserialize<ExtendedApiError>(content);
                     status.StatusCode = ApiStatus.ApiStatusCode.Error;
                     status.HttpStatusCode = response.StatusCode;
                     status.Message = serverError?.Messages?.FirstOrDefault() ?? string.Empty;
@@ -160,13 +160,12 @@ public class ApiAuthentication : ApiHandler
 
         switch (response.StatusCode)
         {
-            // A 204 is read like a 200; an empty body makes Deserialize throw rather than yield a
-            // null message.
+            // A 204 is read like a 200; its empty body gives no message.
             case HttpStatusCode.OK:
             case HttpStatusCode.NoContent:
                 {
                     var apiData = await response.Content.ReadAsStringAsync();
-                    var messageResponse = JsonSerializer.Deserialize<MessageResponse>(apiData);
+                    var messageResponse = string.IsNullOrEmpty(apiData) ? null : JsonSerializer.Deserialize<MessageResponse>(apiData);
                     status.StatusCode = ApiStatus.ApiStatusCode.Success;
                     status.HttpStatusCode = response.StatusCode;
                     status.Message = messageResponse?.Message ?? string.Empty;

@@ -60,11 +60,11 @@ public class ApiEnrollment : ApiHandler
             default:
                 {
                     var content = await httpResponseMessage.Content.ReadAsStringAsync();
-                    var extendedApiError = JsonSerializer.Deserialize<ExtendedApiError>(content);
+                    var extendedApiError = string.IsNullOrEmpty(content) ? null : JsonSerializer.Deserialize<ExtendedApiError>(content);
                     statusCode.StatusCode = ApiStatus.ApiStatusCode.Error;
                     statusCode.HttpStatusCode = httpResponseMessage.StatusCode;
-                    // The cast runs even when the error body has no sub-status.
-                    statusCode.SubStatusCode = (ApiStatus.ApiSubStatusCode)extendedApiError?.SubStatus?.Code!;
+                    // An error body without a sub-status leaves the sub-status at its default.
+                    statusCode.SubStatusCode = (ApiStatus.ApiSubStatusCode)(extendedApiError?.SubStatus?.Code ?? 0);
                     statusCode.Message = extendedApiError?.Messages?.FirstOrDefault() ?? string.Empty;
                 }
                 break;
@@ -113,17 +113,17 @@ public class ApiEnrollment : ApiHandler
             case System.Net.HttpStatusCode.InternalServerError:
                 {
                     var content = await httpResponseMessage.Content.ReadAsStringAsync();
-                    var extendedApiError = JsonSerializer.Deserialize<ExtendedApiError>(content);
+                    var extendedApiError = string.IsNullOrEmpty(content) ? null : JsonSerializer.Deserialize<ExtendedApiError>(content);
                     statusCode.StatusCode = ApiStatus.ApiStatusCode.Error;
                     statusCode.HttpStatusCode = httpResponseMessage.StatusCode;
                     statusCode.Message = extendedApiError?.Messages?.FirstOrDefault() ?? string.Empty;
                 }
                 break;
-            // Any other status is read the same way, with an added null check on the body.
+            // Any other status is read the same way.
             default:
                 {
                     var content = await httpResponseMessage.Content.ReadAsStringAsync();
-                    var extendedApiError = content != null ? JsonSerializer.Deserialize<ExtendedApiError>(content) : null;
+                    var extendedApiError = !string.IsNullOrEmpty(content) ? JsonSerializer.Deserialize<ExtendedApiError>(content) : null;
                     statusCode.StatusCode = ApiStatus.ApiStatusCode.Error;
                     statusCode.HttpStatusCode = httpResponseMessage.StatusCode;
                     statusCode.Message = extendedApiError?.Messages?.FirstOrDefault() ?? string.Empty;

@@ -52,8 +52,9 @@ public abstract class ApiHandler
     {
         client = httpClientHelper.HttpClient;
         this.logger = logger;
-        // The header is added to the shared client's default headers. It then goes with every
-        // later request made through that client.
+        // The header is set on the shared client's default headers, replacing an earlier one. It
+        // then goes with every later request made through that client.
+        client.DefaultRequestHeaders.Remove(HeaderCorrelationId);
         if (!string.IsNullOrEmpty(CurrentTransactionId))
         {
             client.DefaultRequestHeaders.Add(HeaderCorrelationId, CurrentTransactionId);
@@ -123,7 +124,7 @@ public abstract class ApiHandler
     {
         switch (ex)
         {
-            case TaskCanceledException tce when tce.InnerException is IOException:
+            case TaskCanceledException tce when tce.InnerException is IOException or TimeoutException:
                 return (ApiExceptionReason.Timeout, ApiTimeout, LastUsedServerUrl);
 
             case TaskCanceledException tce when tce.InnerException is SocketException se:

@@ -64,10 +64,10 @@ namespace Common.Models
         /// <summary>
         /// Instiantiate a CertMetaData with all props, for certificate registration
         /// </summary>
-        public CertMetaData(string? credId, string userName, string issuerName, string issuerOrg, DateTime issueDate, DateTime expireDate, string appVersion, string serialNumber)
+        public CertMetaData(string? credentialId, string userName, string issuerName, string issuerOrg, DateTime issueDate, DateTime expireDate, string appVersion, string serialNumber)
         {
             // LevelOfAssurance is not set here and stays 0 unless assigned afterwards.
-            CredentialId = credId;
+            CredentialId = credentialId;
             UserName = userName;
             IssuerName = issuerName;
             IssuerOrg = issuerOrg;

@@ -53,8 +53,8 @@ namespace Common.Models
                         string[] keyValue = queryParam.Split('=');
                         if (keyValue?.Length == 2)
                         {
-                            // Keys are case-sensitive, and a repeated key makes Add throw.
-                            keyValuePairs.Add(keyValue[0], keyValue[1]);
+                            // Keys are case-sensitive, and a repeated key keeps its last value.
+                            keyValuePairs[keyValue[0]] = keyValue[1];
                         }
                     }
                 }

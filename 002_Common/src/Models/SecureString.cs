@@ -23,7 +23,8 @@ namespace Common.Models
         private const int KeyLength = 32;
 
         /// <summary>
-        /// Once set by Dispose, every public member that checks it throws ObjectDisposedException.
+        /// Once set by Dispose, every other public member that checks it throws
+        /// ObjectDisposedException.
         /// </summary>
         private bool isDisposed;
         private bool readOnly;
@@ -322,7 +323,8 @@ namespace Common.Models
         public void Dispose()
         {
             // Each secret array is zeroed before the reference is dropped, so the data does not
-            // linger until garbage collection.
+            // linger until garbage collection. A second call finds nothing left to clear.
+            if (isDisposed) return;
             Array.Clear(protectionKey);
             protectionKey = null;
             Array.Clear(protectionTag);

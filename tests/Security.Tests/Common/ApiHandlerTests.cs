@@ -1,4 +1,8 @@
 using Common.Api;
+using Common.Models.Api;
+using Common.Models.Fido2;
+using Microsoft.Extensions.Logging.Abstractions;
+using System.Net;
 using System.Net.Sockets;
 
 namespace Security.Tests.Common;
@@ -30,5 +34,18 @@ public class ApiHandlerTests
         {
             Assert.Contains("odd", result.Error);
         }
+    }
+
+    [Fact]
+    public async Task RepliesWithoutBodyOrSubStatusGiveTheirStatus()
+    {
+        ApiHandler.NationalAuthenticationServerUrl = RelyingParty.Server;
+        var completed = await new ApiAuthentication(new FakeHttpClientHelper(_ => new HttpResponseMessage(HttpStatusCode.NoContent)), NullLogger.Instance)
+            .CompleteAuthRequestAsync(new PublicKeyCredentialGet(), CancellationToken.None);
+        var refused = await new ApiEnrollment(new FakeHttpClientHelper(_ => FakeHttpClientHelper.Json(HttpStatusCode.BadRequest, """{"messages":["bad"]}""")), NullLogger.Instance)
+            .ValidateActivationCodeAsync("197001011234", "code", CancellationToken.None);
+
+        Assert.Equal(ApiStatus.ApiStatusCode.Success, completed.ApiStatus.StatusCode);
+        Assert.Equal((ApiStatus.ApiStatusCode.Error, HttpStatusCode.BadRequest, "bad"), (refused.ApiStatus.StatusCode, refused.ApiStatus.HttpStatusCode, refused.ApiStatus.Message));
     }
 }

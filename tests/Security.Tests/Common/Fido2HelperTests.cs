@@ -1,6 +1,10 @@
 using Common.Helpers;
+using Common.Models;
 using Common.Models.Fido2;
 using Fido2NetLib;
+using PeterO.Cbor;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 
@@ -24,6 +28,7 @@ public class Fido2HelperTests
         Assert.True(TestSupport.VerifiesWith(certificate, attestation.AuthData.Concat(HashHelper.Sha256(credential.Response.ClientDataJson)).ToArray(), attestation.AttStmt!.Sig!));
         var authData = new AuthenticatorData(attestation.AuthData);
         Assert.Equal(credential.RawId, authData.CredentialData!.CredentialId);
+        Assert.Equal(4, CBORObject.DecodeFromBytes(authData.CredentialData.PublicKey!.GetEncoded()).Count);
         Assert.Equal(HashHelper.Sha256(Encoding.UTF8.GetBytes("127.0.0.1")), authData.RpIdHash);
     }
 
@@ -43,5 +48,19 @@ public class Fido2HelperTests
         var extensionMap = PeterO.Cbor.CBORObject.DecodeFromBytes(response.AuthenticatorData[37..]);
         Assert.Equal("Sign this", extensionMap["oobsign"]["message"].AsString());
         Assert.Equal(1, extensionMap.Count);
+    }
+
+    [Fact]
+    public void KeysAndModelsKeepTheirFields()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP384);
+        var certificate = new CertificateRequest("CN=EC Holder", key, HashAlgorithmName.SHA384).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
+        var ecKey = CBORObject.DecodeFromBytes(new CoseECPublicKey(CoseAlgorithmIdentifier.ES384, certificate).GetEncoded());
+        Assert.Equal((int)CoseElipticCurveType.P384, ecKey[CBORObject.FromObject(-1)].AsInt32());
+        Assert.Equal(48, ecKey[CBORObject.FromObject(-2)].GetByteString().Length);
+
+        Assert.Contains("\"message\":\"Sign this\"", new OobAuthExtensionResult { Message = "Sign this" }.ToJson());
+        var metaData = CertMetaData.FromJson(new CertMetaData("id1", "u", "i", "o", DateTime.Today, DateTime.Today, "1.0", "s1").ToJson())!;
+        Assert.Equal(("id1", "s1"), (metaData.CredentialId, metaData.SerialNumber));
     }
 }

@@ -46,6 +46,7 @@ public class SecureStringTests
         full.MakeReadOnly();
         Assert.Throws<InvalidOperationException>(() => full.AppendChar('1'));
         full.Dispose();
+        full.Dispose();
         Assert.Throws<ObjectDisposedException>(() => full.IsEmpty);
     }
 

@@ -41,20 +41,21 @@ namespace Common.Models.Fido2
                     // The COSE key is read straight from the stream, so the stream position then
                     // sits at the extensions map, if any.
                     CBORObject cosePkCbor = CBORObject.Read(reader.BaseStream);
-                    // The key is always decoded as RSA using COSE labels -1 to -8. Labels 1 and 3
-                    // give the key type and algorithm via their string names.
+                    // The key is always decoded as RSA using COSE labels -1 to -8; a label that is
+                    // missing, as the private ones are in a public key, leaves its member null.
+                    // Labels 1 and 3 give the key type and algorithm via their string names.
                     CredentialData.PublicKey = new CoseRSAPublicKey()
                     {
                         KeyType = (CoseKeyType)Enum.Parse(typeof(CoseKeyType), ((object)cosePkCbor[CBORObject.FromObject(1)]).ToString()),
                         Alg = (CoseAlgorithmIdentifier)Enum.Parse(typeof(CoseAlgorithmIdentifier), ((object)cosePkCbor[CBORObject.FromObject(3)]).ToString()),
                         N = cosePkCbor[CBORObject.FromObject(-1)].ToObject<byte[]>(),
                         E = cosePkCbor[CBORObject.FromObject(-2)].ToObject<byte[]>(),
-                        D = cosePkCbor[CBORObject.FromObject(-3)].ToObject<byte[]>(),
-                        P = cosePkCbor[CBORObject.FromObject(-4)].ToObject<byte[]>(),
-                        Q = cosePkCbor[CBORObject.FromObject(-5)].ToObject<byte[]>(),
-                        DP = cosePkCbor[CBORObject.FromObject(-6)].ToObject<byte[]>(),
-                        DQ = cosePkCbor[CBORObject.FromObject(-7)].ToObject<byte[]>(),
-                        QInv = cosePkCbor[CBORObject.FromObject(-8)].ToObject<byte[]>()
+                        D = cosePkCbor[CBORObject.FromObject(-3)]?.ToObject<byte[]>(),
+                        P = cosePkCbor[CBORObject.FromObject(-4)]?.ToObject<byte[]>(),
+                        Q = cosePkCbor[CBORObject.FromObject(-5)]?.ToObject<byte[]>(),
+                        DP = cosePkCbor[CBORObject.FromObject(-6)]?.ToObject<byte[]>(),
+                        DQ = cosePkCbor[CBORObject.FromObject(-7)]?.ToObject<byte[]>(),
+                        QInv = cosePkCbor[CBORObject.FromObject(-8)]?.ToObject<byte[]>()
                     };
                 }
                 if (Flags.ED)

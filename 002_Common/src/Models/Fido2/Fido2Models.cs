@@ -141,12 +141,11 @@ namespace Common.Models.Fido2
         public abstract PeterO.Cbor.CBORObject GetExtensionData();
         
         /// <summary>
-        /// The generic type is inferred as OobExtensionResult here. System.Text.Json therefore
-        /// writes only members declared on this base type, not members added by subclasses.
+        /// Serializes the runtime type, so the members a subclass adds are written too.
         /// </summary>
         public string ToJson()
         {
-            return System.Text.Json.JsonSerializer.Serialize(this);
+            return System.Text.Json.JsonSerializer.Serialize(this, this.GetType());
         }
     }
 
@@ -298,22 +297,21 @@ namespace Common.Models.Fido2
         /// <summary>
         /// Emits a COSE_Key map: label 1 is the key type, label 3 the algorithm, -1 the modulus n
         /// and -2 the exponent e. The labels from -3 to -8 hold the remaining RSA parameters in the
-        /// order shown. Label order here is the order written to the map.
+        /// order shown, each only when it is set, so a public key has just the first four labels.
+        /// Label order here is the order written to the map.
         /// </summary>
         public override byte[] GetEncoded()
         {
-            return PeterO.Cbor.CBORObject.NewMap()
+            var map = PeterO.Cbor.CBORObject.NewMap()
                 .Add(1, this.KeyType)
                 .Add(3, this.Alg)
                 .Add(-1, this.N!)
-                .Add(-2, this.E!)
-                .Add(-3, this.D!)
-                .Add(-4, this.P!)
-                .Add(-5, this.Q!)
-                .Add(-6, this.DP!)
-                .Add(-7, this.DQ!)
-                .Add(-8, this.QInv!)
-                .EncodeToBytes();
+                .Add(-2, this.E!);
+            foreach (var (label, value) in new[] { (-3, this.D), (-4, this.P), (-5, this.Q), (-6, this.DP), (-7, this.DQ), (-8, this.QInv) })
+            {
+                if (value != null) map.Add(label, value);
+            }
+            return map.EncodeToBytes();
         }
     }
 
