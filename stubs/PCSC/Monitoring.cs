@@ -58,11 +58,13 @@ public abstract class StatusWatcher : IDisposable
         thread.Start();
     }
 
+    /// <summary>
+    /// A cancel that comes before the thread is waiting is lost, so it is sent until the thread ends.
+    /// </summary>
     public void Cancel()
     {
         cancelled = true;
-        context.Cancel();
-        thread?.Join();
+        do context.Cancel(); while (thread != null && !thread.Join(100));
     }
 
     public void Dispose()

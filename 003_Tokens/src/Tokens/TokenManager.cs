@@ -85,8 +85,7 @@ namespace Tokens
 
         /// <summary>
         /// Returns the singleton so calls can be chained. Calling it again drops the cached token
-        /// list, reloads the library and calls InitializePCSCMonitors again, which replaces the
-        /// monitor dictionary without cancelling the monitors it held.
+        /// list, stops the monitors it held, reloads the library and starts new monitors.
         /// </summary>
         public ITokenManager Initialize(ILocalConfigurationService settings, IPkcs11Library library = null)
         {
@@ -96,6 +95,7 @@ namespace Tokens
                 {
                     Log.Debug("Re-initializing token manager as it was alrady initialized");
                     availableTokens = null;
+                    Dispose();
                 }
 
                 LocalSettings = settings;
@@ -176,9 +176,7 @@ namespace Tokens
         }
 
         /// <summary>
-        /// Returns the first configured path that exists. If none exists it still returns the last
-        /// path tried, so LoadPkcs11Library then fails on a missing file, and it returns null only
-        /// for an empty list.
+        /// Returns the first configured path that exists, or null when none exists.
         /// </summary>
         string GetPKCS11LibraryPath()
         {
@@ -191,6 +189,7 @@ namespace Tokens
                 {
                     break;
                 }
+                localPathDefinedInApp = null;
             }
 
             Log.Debug("Returning PKCS#11 library path: {0}", localPathDefinedInApp);

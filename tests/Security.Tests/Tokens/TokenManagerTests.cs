@@ -1,6 +1,7 @@
 using Common.Helpers;
 using Common.Models;
 using Common.Services;
+using Microsoft.Extensions.Configuration;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
 using Org.BouncyCastle.Asn1.X509;
@@ -42,6 +43,37 @@ public class TokenManagerTests
     }
 
     private static CKR Code(Action action) => Assert.Throws<Pkcs11Exception>(action).RV;
+
+    /// <summary>The PC/SC monitor threads running now (their names, as the system lists them).</summary>
+    private static int MonitorThreads() => Directory.GetDirectories("/proc/self/task").Count(task => File.ReadAllText(Path.Combine(task, "comm")).StartsWith("PC/SC monitor"));
+
+    [Fact]
+    public void InitializingAgainReplacesTheMonitorsAndAMissingLibraryListsNothing()
+    {
+        var settings = TestApp.Get<ILocalConfigurationService>();
+        var missing = new AuthenticationClient.Services.LocalConfigurationService(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+        {
+            ["LocalConfiguration:ConfigurationName"] = "local",
+            ["LocalConfiguration:Pkcs11LibraryPaths:0"] = "/nonexistent/libpkcs11.so"
+        }).Build(), TestApp.Get<IPreferencesService>());
+        var manager = TokenManager.Instance;
+        TestApp.Host.Invoke(() =>
+        {
+            manager.Initialize(settings);
+            var monitors = MonitorThreads();
+            try
+            {
+                manager.Initialize(missing);
+                Assert.Null(manager.GetAvailableTokens());
+                Assert.Equal(monitors, MonitorThreads());
+            }
+            finally
+            {
+                manager.Initialize(settings);
+            }
+        });
+        Assert.Equal(2, Card().GetCertificates(PinType.Authentication).Count);
+    }
 
     [Fact]
     public void CardIsListedWithItsCertificatesAndReader()

@@ -256,11 +256,11 @@ namespace Tokens.Implementations {
 			VerifyPINType(type);
 			ISession session = GetSession(type, SessionType.ReadWrite);
 			SecureStringHelper.ProcessSecureString(pin, pinBuf => {
-				// The signature PIN logs in as CKU_CONTEXT_SPECIFIC for keys marked
-				// CKA_ALWAYS_AUTHENTICATE. All other PIN types log in as the normal user.
+				// The signature PIN logs in as the normal user too: a CKU_CONTEXT_SPECIFIC login is
+				// only accepted inside a started operation on a CKA_ALWAYS_AUTHENTICATE key.
 				if (type == PinType.Signature) {
-					Logger?.LogDebug("Calling C_Login as CKU_CONTEXT_SPECIFIC");
-					session.Login(CKU.CKU_CONTEXT_SPECIFIC, pinBuf);
+					Logger?.LogDebug("Calling C_Login as CKU_USER (signature PIN)");
+					session.Login(CKU.CKU_USER, pinBuf);
 				} else {
 					Logger?.LogDebug("Calling C_Login as CKU_USER");
 					session.Login(CKU.CKU_USER, pinBuf);
@@ -289,6 +289,7 @@ namespace Tokens.Implementations {
 			}
 
 			// Close R/O session
+			readOnlySessions.GetValueOrDefault(type)?.CloseSession();
 			readOnlySessions[type] = null;
 		}
 
