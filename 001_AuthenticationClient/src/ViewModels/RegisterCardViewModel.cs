@@ -218,8 +218,9 @@ namespace AuthenticationClient.ViewModels
                         logger.LogDebug("Registering certificate: {cert}", cert.Subject);
                         TokenSignatureHelper signatureHelper = new TokenSignatureHelper(activeTokenInfo.Token, cert);
                         // Linked to the shared source, so cancelling that source stops every
-                        // activation started from this view model.
-                        CancellationToken cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(this.cancellationTokenSource.Token).Token;
+                        // activation started from this view model; the link is released after each.
+                        using var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(this.cancellationTokenSource.Token);
+                        CancellationToken cancellationToken = linkedTokenSource.Token;
                         var result = await enrollmentService.ActivateCertificateAsync(cert, signatureHelper, cancellationToken);
                         logger.LogDebug("Activation result: {result}", result.ToString());
                         activationResults.Add(result);

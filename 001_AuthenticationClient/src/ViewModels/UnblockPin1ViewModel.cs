@@ -35,12 +35,12 @@ public partial class UnblockPin1ViewModel : BaseViewModel, IQueryAttributable
                                 ILogger logger, IMenuService menuService) : base(menuService)
     {
         // The services are stored before initialization is queued, because InitializeAsync reads
-        // preferencesService on another thread.
+        // preferencesService when it runs.
         this.preferencesService = preferencesService;
         this.configurationService = configurationService;
         this.logger = logger;
-        // Fire-and-forget init, let current thread finish 
-        _ = Task.Run(async () => await InitializeAsync());
+        // Fire-and-forget init on the UI thread, where the bound properties and commands change
+        _ = Application.Current!.Dispatcher.DispatchAsync(InitializeAsync);
     }
 
 	#region ObservableProperties
@@ -249,8 +249,8 @@ public partial class UnblockPin1ViewModel : BaseViewModel, IQueryAttributable
         {
             // If a transferobject was sent use it
             ActiveTokenInfo = query["activeTokenInfo"] as TokenInfo;
-            // Fire-and-forget init, let current thread finish 
-            _ = Task.Run(async () => await InitializeAsync());
+            // Fire-and-forget init on the UI thread, let current call finish
+            _ = Application.Current!.Dispatcher.DispatchAsync(InitializeAsync);
         }
     }
     /// <summary>
@@ -294,7 +294,7 @@ public partial class UnblockPin1ViewModel : BaseViewModel, IQueryAttributable
             {
                 // Any non-null status counts as failure, even an empty string. An empty status
                 // then gives no visible error text but still stops navigation.
-                logger.LogError("PIN change unsuccessful", pukStatusCode);
+                logger.LogError("PIN change unsuccessful: {status}", pukStatusCode);
                 return;
             }
             // Log if change succeeded and go to confirmation page

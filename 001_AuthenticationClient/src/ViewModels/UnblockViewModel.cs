@@ -632,16 +632,18 @@ namespace AuthenticationClient.ViewModels
                         {
                             pinMap[PinType.PIN2].Dispose();
                         }
-                        // This runs on every outcome, including failure, so the host always learns
-                        // that the screen's work has ended.
+                        // This runs on every outcome, including failure, so the flag is reset and
+                        // the host always learns that the screen's work has ended.
+                        this.isUnblockExecuting = false;
                         this.unblockComplete.Invoke();
                     }
                 });
             }
-            finally
+            catch
             {
-                // This resets the flag as soon as the task is queued, not when the task finishes.
+                // The flag is reset here only when the task could not be started.
                 this.isUnblockExecuting = false;
+                throw;
             }
         }
 

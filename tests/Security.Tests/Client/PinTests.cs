@@ -1,3 +1,4 @@
+using AuthenticationClient.Helpers.Controls;
 using AuthenticationClient.ViewModels;
 using AuthenticationClient.Views;
 using AuthenticationClient.Views.Settings;
@@ -73,6 +74,41 @@ public class PinTests
         {
             card.Token.ChangePIN(PinType.Authentication, SecureStringHelper.ToSecureString(NewPin), SecureStringHelper.ToSecureString(Pin));
         }
+    }
+
+    /// <summary>
+    /// Keys pressed in the PIN entry as the platform reports them: the new text first, then the
+    /// cursor and the selection.
+    /// </summary>
+    [Fact]
+    public void EnteredPinFollowsABackspaceInsideAndACancelledSelection()
+    {
+        TestApp.Run(() =>
+        {
+            var view = new PinCodeEntryView();
+            var entry = view.FindByName<Entry>("passwordEntry");
+            void Key(string text, int cursor)
+            {
+                entry.Text = text;
+                entry.CursorPosition = cursor;
+            }
+            string Entered() => SecureStringHelper.ProcessSecureString(view.SecurePassword, bytes => System.Text.Encoding.ASCII.GetString(bytes));
+
+            foreach (var digit in "1234") Key(entry.Text + digit, (entry.Text?.Length ?? 0) + 1);
+            Assert.Equal("1234", Entered());
+
+            entry.CursorPosition = 2;
+            Key(entry.Text.Remove(1, 1), 1);
+            Assert.Equal("134", Entered());
+
+            entry.CursorPosition = 0;
+            entry.SelectionLength = 2;
+            entry.SelectionLength = 0;
+            entry.CursorPosition = 3;
+            Key(entry.Text + "5", 4);
+            Assert.Equal("1345", Entered());
+            return Task.CompletedTask;
+        });
     }
 
     [Fact]

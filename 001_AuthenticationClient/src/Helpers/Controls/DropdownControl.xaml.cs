@@ -263,11 +263,12 @@ public partial class DropdownControl : ContentView, INotifyPropertyChanged
 
     /// <summary>
     /// Sums the X/Y offsets of each ancestor, but never adds a ScrollView's or Grid's offset as a
-    /// parent. A Grid's offset is added only when the walk steps up from that Grid itself.
+    /// parent. A Grid's offset is added only when the walk steps up from that Grid itself, so a
+    /// Grid where the walk starts is not counted at the start.
     /// </summary>
     private Point GetScreenCoords(View view)
     {
-        var absoluteCoords = new Point(view.X, view.Y);
+        var absoluteCoords = view is Grid ? new Point() : new Point(view.X, view.Y);
         while (view.Parent is View parentView)
         {
             if (parentView is not (ScrollView or Grid))

@@ -16,7 +16,7 @@ public partial class PageHeaderView : ContentView
     /// <summary>
     /// Defaults to false, matching the XAML where the back button starts hidden and the logo shown.
     /// </summary>
-    public static readonly BindableProperty BackButtonVisibleProperty =
+    public static readonly BindableProperty IsBackButtonVisibleProperty =
         BindableProperty.Create(nameof(IsBackButtonVisible), typeof(bool), typeof(bool), default(bool), propertyChanged: backButtonVisibilityChanged);
 
     public static readonly BindableProperty IsSettingsButtonVisibleProperty =
@@ -33,8 +33,8 @@ public partial class PageHeaderView : ContentView
 
     public bool IsBackButtonVisible
     {
-        get { return (bool)GetValue(BackButtonVisibleProperty); }
-        set { SetValue(BackButtonVisibleProperty, value); }
+        get { return (bool)GetValue(IsBackButtonVisibleProperty); }
+        set { SetValue(IsBackButtonVisibleProperty, value); }
     }
 
     public bool IsSettingsButtonVisible

@@ -10,10 +10,14 @@ namespace AuthenticationClient.Helpers.Controls;
 public class PasswordEntry : Entry
 {
     /// <summary>
-    /// Filler source is 40 characters long; Substring fails once the typed text exceeds that
-    /// length.
+    /// Filler source is 40 characters long, more than SecurePassword holds.
     /// </summary>
     private const string FillSequence = "!\"#€%&/()=!\"#€%&/()=!\"#€%&/()=!\"#€%&/()=";
+
+    /// <summary>
+    /// The most characters a SecureString holds, so the most the entry takes.
+    /// </summary>
+    private const int MaxPasswordLength = 16;
 
     public static readonly BindableProperty SecurePasswordProperty =
         BindableProperty.Create(nameof(SecurePassword), typeof(SecureString), typeof(PasswordEntry), default(SecureString));
@@ -35,6 +39,7 @@ public class PasswordEntry : Entry
     public PasswordEntry()
     {
         IsPassword = true;
+        MaxLength = MaxPasswordLength;
         SecurePassword = new SecureString();
 
         TextChanged += PasswordEntry_TextChanged;
@@ -45,9 +50,9 @@ public class PasswordEntry : Entry
     {
         var entry = sender as Entry;
 
-        // Only a non-empty selection is recorded, so the last real selection survives until an
-        // edit consumes it.
-        if (e.PropertyName == SelectionLengthProperty.PropertyName && entry.SelectionLength > 0)
+        // Every selection change is recorded, so a selection the user cancels is not taken for one
+        // that the next edit replaces.
+        if (e.PropertyName == SelectionLengthProperty.PropertyName)
         {
             lastSelectionCursorPosition = entry.CursorPosition;
             lastSelectionLength = entry.SelectionLength;
@@ -79,13 +84,13 @@ public class PasswordEntry : Entry
         // Net length change, e.g. old 5, new 4 gives -1, old 3, new 6 gives 3.
         var charsAdded = eventArguments.NewTextValue?.Length - (eventArguments.OldTextValue?.Length ?? 0);
 
-        // If one char have been removed at the time when we weren't selecting anythin
-        // Then we should remove char at previous cursor position
-        if (charsAdded == -1 && lastSelectionLength == 0)
+        // If chars have been removed at the time when we weren't selecting anythin
+        // Then we should remove them at the cursor position
+        if (charsAdded < 0 && lastSelectionLength == 0)
         {
             firstTextChange = true;
 
-            if (!SecurePassword.IsEmpty)
+            for (var i = charsAdded; i < 0 && !SecurePassword.IsEmpty; i++)
                 SecurePassword.RemoveAt(CursorPosition);
 
             return;
@@ -164,8 +169,10 @@ public class PasswordEntry : Entry
             }
 
             // Replaces the visible text with filler of the same length, which keeps cursor
-            // arithmetic on later edits aligned with SecurePassword.
+            // arithmetic on later edits aligned with SecurePassword. Filler equal to the text
+            // raises no echo event, so the flag is re-armed here as well.
             entry.Text = FillSequence.Substring(0, eventArguments.NewTextValue.Length);
+            firstTextChange = true;
         }
     }
 }

@@ -262,6 +262,7 @@ public partial class PinCodeEntryView
                 if (view.IsEnabled)
                 {
                     passwordEntry.BackgroundColor = PinHasErrors ? JalvetorErrorBackground : JalvetorDustBackground;
+                    passwordEntryBorder.Stroke = PinHasErrors ? JalvetorErrorBase : JalvetorEntryBorder;
                 }
                 else
                 {
@@ -279,9 +280,9 @@ public partial class PinCodeEntryView
             return;
         }
 
-        // Only non-empty selections are recorded. A collapsing selection must not erase the values
-        // before TextChanged reads them.
-        if (e.PropertyName == Entry.SelectionLengthProperty.PropertyName && entry?.SelectionLength > 0)
+        // Every selection change is recorded, so a selection the user cancels is not taken for one
+        // that the next edit replaces. The platform reports the selection after the text change.
+        if (e.PropertyName == Entry.SelectionLengthProperty.PropertyName)
         {
             lastSelectionCursorPosition = entry.CursorPosition;
             lastSelectionLength = entry.SelectionLength;
@@ -323,9 +324,14 @@ public partial class PinCodeEntryView
             return;
         }
 
-        // The cursor position is taken as one past the reported position. If the reported position
-        // is beyond the text, it is clamped to the text length and written back to the Entry. The
-        // removal and insertion indexes below are derived from this value.
+        // Nullable arithmetic: the result is null when NewTextValue is null. The old length
+        // defaults to 0, so a first entry counts as a pure insertion.
+        var characterCountChange = eventArguments.NewTextValue?.Length - (eventArguments.OldTextValue?.Length ?? 0);
+
+        // The reported position is the one before the edit, so the cursor is moved by the length
+        // change: one past it after a typed character, one before it after a backspace. If the
+        // reported position is beyond the text, it is clamped to the text length and written back
+        // to the Entry. The removal and insertion indexes below are derived from this value.
         var currentCursorPosition = entry.CursorPosition;
 
         if (entry.CursorPosition > entry.Text.Length)
@@ -335,17 +341,13 @@ public partial class PinCodeEntryView
         }
         else
         {
-            currentCursorPosition = currentCursorPosition + 1;
+            currentCursorPosition = currentCursorPosition + characterCountChange.Value;
         }
 
-        // Nullable arithmetic: the result is null when NewTextValue is null. The old length
-        // defaults to 0, so a first entry counts as a pure insertion.
-        var characterCountChange = eventArguments.NewTextValue?.Length - (eventArguments.OldTextValue?.Length ?? 0);
-
-        // A single-character deletion with no recorded selection. The text is not re-masked,
-        // because the remaining characters are already mask characters. A failing RemoveAt is
-        // swallowed, which leaves SecurePassword unchanged.
-        if (characterCountChange == -1 && lastSelectionLength == 0)
+        // A deletion with no recorded selection removes the characters before the old cursor. The
+        // text is not re-masked, because the remaining characters are already mask characters. A
+        // failing RemoveAt is swallowed, which leaves the rest of SecurePassword unchanged.
+        if (characterCountChange < 0 && lastSelectionLength == 0)
         {
             firstTextChange = true;
 
@@ -353,7 +355,10 @@ public partial class PinCodeEntryView
             {
                 try
                 {
-                    SecurePassword?.RemoveAt(currentCursorPosition);
+                    for (var i = characterCountChange.Value; i < 0; i++)
+                    {
+                        SecurePassword?.RemoveAt(currentCursorPosition);
+                    }
                 }
                 catch
                 {

@@ -95,7 +95,7 @@ namespace AuthenticationClient.Helpers.Controls
             control.linkText.Text = newValue as string;
 
             // Show the content if text exists
-            if ((string)newValue != string.Empty)
+            if (!string.IsNullOrEmpty(newValue as string))
             {
                 control.linkBody.IsVisible = true;
             }
