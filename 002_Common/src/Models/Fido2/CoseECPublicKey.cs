@@ -13,8 +13,7 @@ namespace Common.Models.Fido2
             var x509Key = Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(x509Cert).GetPublicKey() as Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters;
             Alg = alg;
             KeyType = CoseKeyType.EC2;
-            // The curve is recorded from the key's field size: 384 is P384, 521 is P521, else P256.
-            CurveType = x509Key?.Q.Curve.FieldSize switch { 384 => CoseElipticCurveType.P384, 521 => CoseElipticCurveType.P521, _ => CoseElipticCurveType.P256 };
+            CurveType = GetCurveType(x509Key);
             // If the certificate key is not EC, both coordinates are null.
             XCoordinate = x509Key?.Q.AffineXCoord.GetEncoded();
             YCoordinate = x509Key?.Q.AffineYCoord.GetEncoded();
@@ -25,11 +24,17 @@ namespace Common.Models.Fido2
             var x509Key = certificateRequest.GetPublicKey() as Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters;
             Alg = alg;
             KeyType = CoseKeyType.EC2;
-            CurveType = x509Key?.Q.Curve.FieldSize switch { 384 => CoseElipticCurveType.P384, 521 => CoseElipticCurveType.P521, _ => CoseElipticCurveType.P256 };
+            CurveType = GetCurveType(x509Key);
             // Here a non-EC request key throws NullReferenceException instead of yielding nulls.
             XCoordinate = x509Key.Q.AffineXCoord.GetEncoded();
             YCoordinate = x509Key.Q.AffineYCoord.GetEncoded();
         }
+
+        /// <summary>
+        /// The curve is recorded from the key's field size: 384 is P384, 521 is P521, else P256.
+        /// </summary>
+        private static CoseElipticCurveType GetCurveType(Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters? key) =>
+            key?.Q.Curve.FieldSize switch { 384 => CoseElipticCurveType.P384, 521 => CoseElipticCurveType.P521, _ => CoseElipticCurveType.P256 };
 
         public CoseElipticCurveType? CurveType { get; set; }
         public byte[] XCoordinate { get; set; }
