@@ -110,8 +110,10 @@ public class ScreensTests
         var vm = TestApp.Get<ShowMessagesViewModel>();
         TestApp.Run(async () =>
         {
+            // The page's query starts the initialisation on the thread pool; its last step shows the position.
+            vm.UserMessageNavString = string.Empty;
             vm.ApplyQueryAttributes(new Dictionary<string, object> { ["activeTokenInfo"] = card, ["userMessages"] = messages });
-            await vm.InitializeAsync();
+            for (int i = 0; i < 50 && vm.UserMessageNavString != "1 / 3"; i++) await Task.Delay(100);
             Assert.Equal(("1 / 3", false, true), (vm.UserMessageNavString, vm.UserMessageCanScrollBackward, vm.UserMessageCanScrollForward));
             await vm.ShowPreviousMessageAsync();
             Assert.Equal("Rubrik 1", vm.CurrentUserMessage.Title);
