@@ -33,7 +33,7 @@ namespace Tokens.Implementations
         /// the high-level session API.
         /// </summary>
         [DllImport("iidp11.dll", EntryPoint = "C_UnblockPIN", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern uint C_UnblockPIN(ulong session, byte[] pINData, uint pINDataLength, byte[] pUKData, uint pUKDataLength);
+        internal static extern uint C_UnblockPIN(ulong session, byte[] pinData, uint pinDataLength, byte[] pukData, uint pukDataLength);
 
         public override void UnblockPIN(PinType type, SecureString newPin, SecureString puk)
         {
