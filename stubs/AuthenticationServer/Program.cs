@@ -1,5 +1,5 @@
 // Stand-in for the authentication server (a sign-in service): answers the endpoints that
-// 002_Common/src/Api calls, with the status codes and bodies those classes parse, checks the
+// Common/src/Api calls, with the status codes and bodies those classes parse, checks the
 // client's signatures with the certificate's key, signs the configuration JWT with the test key
 // kept here, and has a relying-party side (/rp/v1) to create orders and read their state. State is
 // kept in memory. JSON is read and written here with JsonNode, not with the client's model classes.
