@@ -109,8 +109,7 @@ public class ApiAuthentication : ApiHandler
                     {
                         status.SubStatusCode = ApiStatus.ApiSubStatusCode.MissingRegistrationForCredentials;
 
-                        string[]? errors = clientError?.SubStatus?.Values;
-                        callResult = errors;
+                        callResult = clientError?.SubStatus?.Values;
                     }
 
                     break;

@@ -35,17 +35,16 @@ public class ApiCertificateStatus : ApiHandler
         HttpResponseMessage? httpResponse = null;
 
         var request = new RevocationStatusRequest();
-        var certificatesPEM = new List<string>();
+        var encodedCertificates = new List<string>();
         // An empty list still posts a request with an empty certificates array.
         foreach (var certificate in x509Certificates)
         {
             // Export(Cert) gives DER bytes, sent base64 without PEM header lines. A null encode
             // result still adds an empty string, so the array stays one entry per input
             // certificate, in input order.
-            var certificatePEM = Base64Helper.Base64Encode(certificate.Export(X509ContentType.Cert)) ?? string.Empty;
-            certificatesPEM.Add(certificatePEM);
+            encodedCertificates.Add(Base64Helper.Base64Encode(certificate.Export(X509ContentType.Cert)) ?? string.Empty);
         }
-        request.Certificates = certificatesPEM.ToArray();
+        request.Certificates = encodedCertificates.ToArray();
         var content = new StringContent(JsonSerializer.Serialize(request), Encoding.UTF8, "application/json");
         logger.LogDebug("CheckRevocationStatusAsync, Calling backend");
         var uri = GetCompleteAuthenticationUrl("/api/certificate-status/v2/status");

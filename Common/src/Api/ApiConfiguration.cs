@@ -55,12 +55,12 @@ public class ApiConfiguration : ApiHandler {
 			case HttpStatusCode.InternalServerError:
 				// Error bodies are parsed as ExtendedApiError; a non-JSON body, such as a proxy
 				// error page, makes Deserialize throw instead of returning an Error status.
-				var errorResult0 = JsonSerializer.Deserialize<ExtendedApiError>(await responseMessage.Content.ReadAsStringAsync());
+				var errorResult = JsonSerializer.Deserialize<ExtendedApiError>(await responseMessage.Content.ReadAsStringAsync());
 				status.StatusCode = ApiStatus.ApiStatusCode.Error;
 				status.HttpStatusCode = responseMessage.StatusCode;
 				// Only the first server message is kept; a missing or empty message list yields an
 				// empty Message.
-				status.Message = errorResult0?.Messages?.FirstOrDefault() ?? string.Empty;
+				status.Message = errorResult?.Messages?.FirstOrDefault() ?? string.Empty;
 				break;
 			// Other status codes get the same handling as the listed ones, so they are still
 			// reported as Error rather than thrown.
@@ -99,10 +99,10 @@ public class ApiConfiguration : ApiHandler {
 			case HttpStatusCode.BadRequest:
 			case HttpStatusCode.NotFound:
 			case HttpStatusCode.InternalServerError:
-				var errorResult0 = JsonSerializer.Deserialize<ExtendedApiError>(await responseMessage.Content.ReadAsStringAsync());
+				var errorResult = JsonSerializer.Deserialize<ExtendedApiError>(await responseMessage.Content.ReadAsStringAsync());
 				status.StatusCode = ApiStatus.ApiStatusCode.Error;
 				status.HttpStatusCode = responseMessage.StatusCode;
-				status.Message = errorResult0?.Messages?.FirstOrDefault() ?? string.Empty;
+				status.Message = errorResult?.Messages?.FirstOrDefault() ?? string.Empty;
 				break;
 			default:
 				var errorResultDefault = JsonSerializer.Deserialize<ExtendedApiError>(await responseMessage.Content.ReadAsStringAsync());
@@ -136,10 +136,10 @@ public class ApiConfiguration : ApiHandler {
 			// Only 500 is listed, but 400 and 404 reach the default branch and end up with the
 			// same Error status.
 			case HttpStatusCode.InternalServerError:
-				var errorResult0 = JsonSerializer.Deserialize<ExtendedApiError>(await responseMessage.Content.ReadAsStringAsync());
+				var errorResult = JsonSerializer.Deserialize<ExtendedApiError>(await responseMessage.Content.ReadAsStringAsync());
 				status.StatusCode = ApiStatus.ApiStatusCode.Error;
 				status.HttpStatusCode = responseMessage.StatusCode;
-				status.Message = errorResult0?.Messages?.FirstOrDefault() ?? string.Empty;
+				status.Message = errorResult?.Messages?.FirstOrDefault() ?? string.Empty;
 				break;
 			default:
 				var errorResultDefault = JsonSerializer.Deserialize<ExtendedApiError>(await responseMessage.Content.ReadAsStringAsync());

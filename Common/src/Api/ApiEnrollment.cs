@@ -23,7 +23,7 @@ public class ApiEnrollment : ApiHandler
     /// </summary>
     public async Task<ApiResult> ValidateActivationCodeAsync(string personId, string activationCode, CancellationToken cancellationToken)
     {
-        ApiStatus statusCode = new();
+        ApiStatus status = new();
         object? result = null;
         HttpResponseMessage? httpResponseMessage;
 
@@ -48,10 +48,9 @@ public class ApiEnrollment : ApiHandler
             case System.Net.HttpStatusCode.OK:
                 {
                     var content = await httpResponseMessage.Content.ReadAsStringAsync();
-                    var challenge = CredentialCreateOptions.FromJson(content);
-                    result = challenge;
-                    statusCode.StatusCode = ApiStatus.ApiStatusCode.Success;
-                    statusCode.HttpStatusCode = httpResponseMessage.StatusCode;
+                    result = CredentialCreateOptions.FromJson(content);
+                    status.StatusCode = ApiStatus.ApiStatusCode.Success;
+                    status.HttpStatusCode = httpResponseMessage.StatusCode;
                 }
                 break;
             // Every non-OK status takes this branch, so the body is always parsed as an
@@ -61,18 +60,18 @@ public class ApiEnrollment : ApiHandler
                 {
                     var content = await httpResponseMessage.Content.ReadAsStringAsync();
                     var extendedApiError = string.IsNullOrEmpty(content) ? null : JsonSerializer.Deserialize<ExtendedApiError>(content);
-                    statusCode.StatusCode = ApiStatus.ApiStatusCode.Error;
-                    statusCode.HttpStatusCode = httpResponseMessage.StatusCode;
+                    status.StatusCode = ApiStatus.ApiStatusCode.Error;
+                    status.HttpStatusCode = httpResponseMessage.StatusCode;
                     // An error body without a sub-status leaves the sub-status at its default.
-                    statusCode.SubStatusCode = (ApiStatus.ApiSubStatusCode)(extendedApiError?.SubStatus?.Code ?? 0);
-                    statusCode.Message = extendedApiError?.Messages?.FirstOrDefault() ?? string.Empty;
+                    status.SubStatusCode = (ApiStatus.ApiSubStatusCode)(extendedApiError?.SubStatus?.Code ?? 0);
+                    status.Message = extendedApiError?.Messages?.FirstOrDefault() ?? string.Empty;
                 }
                 break;
         }
 
-        logger.LogDebug(statusCode.ToString());
+        logger.LogDebug(status.ToString());
 
-        return new ApiResult(statusCode, result);
+        return new ApiResult(status, result);
     }
 
     /// <summary>
@@ -81,7 +80,7 @@ public class ApiEnrollment : ApiHandler
     /// </summary>
     public async Task<ApiResult> ActivateCertificateAsync(PublicKeyCredentialCreate createOptions, CancellationToken cancellationToken)
     {
-        ApiStatus statusCode = new();
+        ApiStatus status = new();
         object? result = null;
         HttpResponseMessage? httpResponseMessage;
 
@@ -98,11 +97,9 @@ public class ApiEnrollment : ApiHandler
             case System.Net.HttpStatusCode.OK:
                 {
                     var content = await httpResponseMessage.Content.ReadAsStringAsync();
-                    var registrationResponse = RegistrationResponse.FromJson(content);
-                    var credential = registrationResponse?.Certificate;
-                    result = credential;
-                    statusCode.StatusCode = ApiStatus.ApiStatusCode.Success;
-                    statusCode.HttpStatusCode = httpResponseMessage.StatusCode;
+                    result = RegistrationResponse.FromJson(content)?.Certificate;
+                    status.StatusCode = ApiStatus.ApiStatusCode.Success;
+                    status.HttpStatusCode = httpResponseMessage.StatusCode;
                 }
                 break;
             // These statuses are expected to carry an error body. Unlike the connect call, no
@@ -114,9 +111,9 @@ public class ApiEnrollment : ApiHandler
                 {
                     var content = await httpResponseMessage.Content.ReadAsStringAsync();
                     var extendedApiError = string.IsNullOrEmpty(content) ? null : JsonSerializer.Deserialize<ExtendedApiError>(content);
-                    statusCode.StatusCode = ApiStatus.ApiStatusCode.Error;
-                    statusCode.HttpStatusCode = httpResponseMessage.StatusCode;
-                    statusCode.Message = extendedApiError?.Messages?.FirstOrDefault() ?? string.Empty;
+                    status.StatusCode = ApiStatus.ApiStatusCode.Error;
+                    status.HttpStatusCode = httpResponseMessage.StatusCode;
+                    status.Message = extendedApiError?.Messages?.FirstOrDefault() ?? string.Empty;
                 }
                 break;
             // Any other status is read the same way.
@@ -124,15 +121,15 @@ public class ApiEnrollment : ApiHandler
                 {
                     var content = await httpResponseMessage.Content.ReadAsStringAsync();
                     var extendedApiError = !string.IsNullOrEmpty(content) ? JsonSerializer.Deserialize<ExtendedApiError>(content) : null;
-                    statusCode.StatusCode = ApiStatus.ApiStatusCode.Error;
-                    statusCode.HttpStatusCode = httpResponseMessage.StatusCode;
-                    statusCode.Message = extendedApiError?.Messages?.FirstOrDefault() ?? string.Empty;
+                    status.StatusCode = ApiStatus.ApiStatusCode.Error;
+                    status.HttpStatusCode = httpResponseMessage.StatusCode;
+                    status.Message = extendedApiError?.Messages?.FirstOrDefault() ?? string.Empty;
                 };
                 break;
         }
 
-        logger.LogDebug(statusCode.ToString());
+        logger.LogDebug(status.ToString());
 
-        return new ApiResult(statusCode, result);
+        return new ApiResult(status, result);
     }
 }

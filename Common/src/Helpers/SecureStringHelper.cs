@@ -121,8 +121,7 @@ namespace Common.Helpers
                 secureString.FillBytes(ref stringBytes);
                 // The func must not keep the array, since it is zeroed as soon as this method
                 // returns.
-                T result = func(stringBytes);
-                return result;
+                return func(stringBytes);
             }
             catch
             {

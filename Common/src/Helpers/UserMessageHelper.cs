@@ -24,7 +24,7 @@ namespace Common.Helpers
         /// Returns a new dictionary in which each token's JSON keeps only hashes hidden within the
         /// last 30 days; an empty input is returned as the same instance.
         /// </summary>
-        public Dictionary<string, string> RemoveOldMessageHashesAsync(Dictionary<string, string> oldHiddenMessageHashes)
+        public Dictionary<string, string> RemoveOldMessageHashes(Dictionary<string, string> oldHiddenMessageHashes)
         {
             Dictionary<string, string> newHiddenMessageHashes = new();
             if (oldHiddenMessageHashes.Count == 0)
@@ -64,7 +64,7 @@ namespace Common.Helpers
         {
             Dictionary<string, string> savedHiddenMessageHashes = await preferencesService.GetTokenHiddenMessageHashesAsync();
 
-            Dictionary<string, string> oldHiddenMessageHashes = RemoveOldMessageHashesAsync(savedHiddenMessageHashes);
+            Dictionary<string, string> oldHiddenMessageHashes = RemoveOldMessageHashes(savedHiddenMessageHashes);
             bool entryExisted = oldHiddenMessageHashes.TryGetValue(tokenId, out string hiddenMessages);
             // A token absent from storage starts from an empty map, so a save with no DoNotShow
             // messages adds no key for it.

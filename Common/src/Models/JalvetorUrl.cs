@@ -3,7 +3,7 @@ namespace Common.Models
     public class JalvetorUrl
     {
         private const string jalvetorProtocol = "jalvetor://";
-        private const string authStartTokenParameter = "autostarttoken";
+        private const string autoStartTokenParameter = "autostarttoken";
         private const string refererParameter = "referer";
 
         private string? autoStartToken;
@@ -29,7 +29,7 @@ namespace Common.Models
         {
             var parsedParams = ParseKeyValuePairs(url);
             // A missing parameter leaves the field null.
-            parsedParams.TryGetValue(authStartTokenParameter, out autoStartToken);
+            parsedParams.TryGetValue(autoStartTokenParameter, out autoStartToken);
             parsedParams.TryGetValue(refererParameter, out refererUrl);
         }
 

@@ -239,16 +239,14 @@ namespace Common.Services
             if (!string.IsNullOrEmpty(serializedExtensionValue))
             {
                 var dataBytes = Base64Helper.Base64UrlDecode(serializedExtensionValue);
-                var ae = OobAuthExtensionRequest.FromJson(Encoding.UTF8.GetString(dataBytes));
-                authExtensions.Add(ae);
+                authExtensions.Add(OobAuthExtensionRequest.FromJson(Encoding.UTF8.GetString(dataBytes)));
             }
 
             credentialRequestOptions.Extensions.TryGetValue("oobsign", out serializedExtensionValue);
             if (!string.IsNullOrEmpty(serializedExtensionValue))
             {
                 var dataBytes = Base64Helper.Base64UrlDecode(serializedExtensionValue);
-                var ae = OobSignExtensionRequest.FromJson(Encoding.UTF8.GetString(dataBytes));
-                authExtensions.Add(ae);
+                authExtensions.Add(OobSignExtensionRequest.FromJson(Encoding.UTF8.GetString(dataBytes)));
             }
 
             // When neither oobauth nor oobsign is present, a null placeholder is added. The first

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using Fido2Library = Fido2NetLib;
 using Org.BouncyCastle.Pkcs;
 using Common.Models.Fido2;
 using Microsoft.Extensions.Logging;
@@ -129,10 +128,10 @@ namespace Common.Models.Api
         public ApiStatus ApiStatus { get; set; }
         public object? ValueObject { get; set; }
 
-        public ApiResult(ApiStatus apiStatus, object? obj)
+        public ApiResult(ApiStatus apiStatus, object? valueObject)
         {
             this.ApiStatus = apiStatus;
-            this.ValueObject = obj;
+            this.ValueObject = valueObject;
         }
     }
 

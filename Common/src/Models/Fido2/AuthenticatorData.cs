@@ -46,8 +46,8 @@ namespace Common.Models.Fido2
                     // Labels 1 and 3 give the key type and algorithm via their string names.
                     CredentialData.PublicKey = new CoseRSAPublicKey()
                     {
-                        KeyType = (CoseKeyType)Enum.Parse(typeof(CoseKeyType), ((object)cosePkCbor[CBORObject.FromObject(1)]).ToString()),
-                        Alg = (CoseAlgorithmIdentifier)Enum.Parse(typeof(CoseAlgorithmIdentifier), ((object)cosePkCbor[CBORObject.FromObject(3)]).ToString()),
+                        KeyType = (CoseKeyType)Enum.Parse(typeof(CoseKeyType), cosePkCbor[CBORObject.FromObject(1)].ToString()),
+                        Alg = (CoseAlgorithmIdentifier)Enum.Parse(typeof(CoseAlgorithmIdentifier), cosePkCbor[CBORObject.FromObject(3)].ToString()),
                         N = cosePkCbor[CBORObject.FromObject(-1)].ToObject<byte[]>(),
                         E = cosePkCbor[CBORObject.FromObject(-2)].ToObject<byte[]>(),
                         D = cosePkCbor[CBORObject.FromObject(-3)]?.ToObject<byte[]>(),

@@ -7,7 +7,6 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using PeterO.Cbor;
-using X509Certificate = System.Security.Cryptography.X509Certificates.X509Certificate;
 using X509Certificate2 = System.Security.Cryptography.X509Certificates.X509Certificate2;
 
 namespace Common.Models.Fido2
@@ -93,7 +92,7 @@ namespace Common.Models.Fido2
     /// </summary>
     public class OobAuthSecretRegistrationExtensionResult : OobExtensionResult
     {
-        private const string DeviceInfoExtensionName = "jalratro_registration_authSecret";
+        private const string AuthSecretRegistrationExtensionName = "jalratro_registration_authSecret";
 
         [System.Text.Json.Serialization.JsonPropertyName("instanceId")]
         public string? InstanceId { get; set; }
@@ -106,7 +105,7 @@ namespace Common.Models.Fido2
 
         public OobAuthSecretRegistrationExtensionResult()
         {
-            this.ExtensionName = OobAuthSecretRegistrationExtensionResult.DeviceInfoExtensionName;
+            this.ExtensionName = OobAuthSecretRegistrationExtensionResult.AuthSecretRegistrationExtensionName;
         }
 
         /// <summary>
@@ -250,7 +249,7 @@ namespace Common.Models.Fido2
         /// </summary>
         public CoseRSAPublicKey(CoseAlgorithmIdentifier alg, X509Certificate2 certificate)
         {
-            var rsaParameters = DotNetUtilities.ToRSAParameters((RsaKeyParameters)DotNetUtilities.FromX509Certificate((X509Certificate)certificate).GetPublicKey());
+            var rsaParameters = DotNetUtilities.ToRSAParameters((RsaKeyParameters)DotNetUtilities.FromX509Certificate(certificate).GetPublicKey());
 
             this.Alg = alg;
             this.KeyType = CoseKeyType.RSA;
