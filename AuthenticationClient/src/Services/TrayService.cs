@@ -26,7 +26,7 @@ public class TrayService : NSObject, ITrayService
 
     #region Constants
 
-    private const string NSStatusBaseHandleName = "NSStatusBar";
+    private const string NSStatusBarHandleName = "NSStatusBar";
     private const string SystemStatusBarSelectorName = "systemStatusBar";
     private const string StatusItemWithLengthHandleName = "statusItemWithLength:";
     private const string ButtonHandleName = "button";
@@ -75,7 +75,7 @@ public class TrayService : NSObject, ITrayService
 
         // This is the NSStatusBar class object; systemStatusBar is a class method, so the selector
         // is sent to the class itself.
-        statusBar = Runtime.GetNSObject(Class.GetHandle(NSStatusBaseHandleName));
+        statusBar = Runtime.GetNSObject(Class.GetHandle(NSStatusBarHandleName));
 
         systemStatusBar = statusBar.PerformSelector(new Selector(SystemStatusBarSelectorName)) as NSObject;
         // A length of -1 requests a variable-length item that sizes itself to its content.

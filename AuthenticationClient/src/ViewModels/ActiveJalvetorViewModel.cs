@@ -113,19 +113,16 @@ public partial class ActiveJalvetorViewModel : BaseViewModel, IQueryAttributable
                     activeTokenInfo.CertificateStatuses?.TryGetValue(c.Thumbprint.ToLower(), out status);
 
 
-                    content.AddRange(new[]
+                    content.Add(new CredentialInfo
                     {
-                        new CredentialInfo
-                        {
-                           SubjectName = Common.Helpers.CertificateHelper.GetCommonName(c),
-                           IssuerName = Common.Helpers.CertificateHelper.GetCommonNameAndIssuer(c).Item2,
-                           PersonIdentifier =  Common.Helpers.CertificateHelper.GetPersonIdentifier(c),
-                           Organisation = Common.Helpers.CertificateHelper.GetOrganizationName(c),
-                           CreatedDate = c.NotBefore,
-                           ExpireDate =  c.NotAfter,
-                           Status = status,
-                           Certificate = c
-                        }
+                       SubjectName = Common.Helpers.CertificateHelper.GetCommonName(c),
+                       IssuerName = Common.Helpers.CertificateHelper.GetCommonNameAndIssuer(c).Issuer,
+                       PersonIdentifier =  Common.Helpers.CertificateHelper.GetPersonIdentifier(c),
+                       Organisation = Common.Helpers.CertificateHelper.GetOrganizationName(c),
+                       CreatedDate = c.NotBefore,
+                       ExpireDate =  c.NotAfter,
+                       Status = status,
+                       Certificate = c
                     });
                 }
             }

@@ -209,19 +209,18 @@ namespace AuthenticationClient.ViewModels
             logger.LogDebug("Attempting to register the certificates");
             List<EnrollmentRegisterResult> activationResults = new List<EnrollmentRegisterResult>();
 
-            foreach (var certificate in pendingRegistrations)
+            foreach (var registration in pendingRegistrations)
             {
-                if (certificate.UnregisteredCertificates is not null)
+                if (registration.UnregisteredCertificates is not null)
                 {
-                    foreach (var cert in certificate.UnregisteredCertificates)
+                    foreach (var cert in registration.UnregisteredCertificates)
                     {
                         logger.LogDebug("Registering certificate: {cert}", cert.Subject);
                         TokenSignatureHelper signatureHelper = new TokenSignatureHelper(activeTokenInfo.Token, cert);
                         // Linked to the shared source, so cancelling that source stops every
                         // activation started from this view model; the link is released after each.
                         using var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(this.cancellationTokenSource.Token);
-                        CancellationToken cancellationToken = linkedTokenSource.Token;
-                        var result = await enrollmentService.ActivateCertificateAsync(cert, signatureHelper, cancellationToken);
+                        var result = await enrollmentService.ActivateCertificateAsync(cert, signatureHelper, linkedTokenSource.Token);
                         logger.LogDebug("Activation result: {result}", result.ToString());
                         activationResults.Add(result);
                     }

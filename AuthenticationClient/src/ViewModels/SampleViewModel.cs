@@ -119,8 +119,6 @@ namespace AuthenticationClient.ViewModels
                 {
                     certificate
                 });
-
-                JsonSerializerOptions options = new JsonSerializerOptions() { IncludeFields = true };
             }
             catch (Exception)
             {

@@ -45,7 +45,7 @@ public partial class SettingsViewModel : BaseViewModel, IQueryAttributable
     }
 
     [RelayCommand]
-    private async Task GoToAboutSithPageAsync()
+    private async Task GoToAboutJalvetorPageAsync()
     {
         await Shell.Current.GoToAsync(nameof(AboutJalvetorPage));
     }

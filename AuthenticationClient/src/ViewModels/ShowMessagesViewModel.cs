@@ -54,7 +54,7 @@ namespace AuthenticationClient.ViewModels
         {
             // Steps back one and stays at 0 on the first message, so the index never goes below
             // the start of the list.
-            userMessageIndex = userMessageIndex > 0 ? userMessageIndex -= 1 : 0;
+            userMessageIndex = userMessageIndex > 0 ? userMessageIndex - 1 : 0;
             CurrentUserMessage = UserMessages[userMessageIndex];
             UserMessageCanScrollBackward = userMessageIndex > 0;
             UserMessageCanScrollForward = userMessageIndex < userMessageIndexMax;
@@ -66,7 +66,7 @@ namespace AuthenticationClient.ViewModels
             // Steps forward one and stays at the last index at the end of the list, so the index
             // never passes userMessageIndexMax.
             userMessageIndex = userMessageIndex < userMessageIndexMax ?
-                userMessageIndex += 1 : userMessageIndexMax;
+                userMessageIndex + 1 : userMessageIndexMax;
             CurrentUserMessage = UserMessages[userMessageIndex];
             UserMessageCanScrollBackward = userMessageIndex > 0;
             UserMessageCanScrollForward = userMessageIndex < userMessageIndexMax;

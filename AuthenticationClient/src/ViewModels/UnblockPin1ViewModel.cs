@@ -270,7 +270,7 @@ public partial class UnblockPin1ViewModel : BaseViewModel, IQueryAttributable
         // The template is selected to be the default one
         if (ActiveTokenInfo.Token.IsPinBlocked(PinType.Authentication))
         {
-            (string? pukStatusCode, bool hasWarnings) = helper.UnlockPin(PinType.Authentication, NewPinCodeEntryValue, PukCodeEntryValue, false);
+            (string? pukStatusText, bool hasWarnings) = helper.UnlockPin(PinType.Authentication, NewPinCodeEntryValue, PukCodeEntryValue, false);
             // A warning result stops here and only shows the general message. The unblock-code
             // error state and the entered values are left as they are.
             if (hasWarnings)
@@ -278,23 +278,23 @@ public partial class UnblockPin1ViewModel : BaseViewModel, IQueryAttributable
                 ShowGeneralErrorMessage = true;
                 // A null status becomes empty text, so the general message can be shown while
                 // having no text.
-                GeneralErrorMessage = string.IsNullOrEmpty(pukStatusCode) ? string.Empty : pukStatusCode;
+                GeneralErrorMessage = string.IsNullOrEmpty(pukStatusText) ? string.Empty : pukStatusText;
 
                 return;
             }
             ShowGeneralErrorMessage = false;
             // The general message is cleared before the unblock-code error is set, so the two
             // error displays are never both left on from different attempts.
-            PukErrorMessage = string.IsNullOrEmpty(pukStatusCode) ? string.Empty : pukStatusCode;
+            PukErrorMessage = string.IsNullOrEmpty(pukStatusText) ? string.Empty : pukStatusText;
 
             // Set the status to has errors if error text isn't empty
             PukHasErrors = !string.IsNullOrEmpty(PukErrorMessage);
             // Log error output if unblock operation didn't succeed
-            if (pukStatusCode is not null)
+            if (pukStatusText is not null)
             {
                 // Any non-null status counts as failure, even an empty string. An empty status
                 // then gives no visible error text but still stops navigation.
-                logger.LogError("PIN change unsuccessful: {status}", pukStatusCode);
+                logger.LogError("PIN change unsuccessful: {status}", pukStatusText);
                 return;
             }
             // Log if change succeeded and go to confirmation page

@@ -33,7 +33,7 @@ public class ScreensTests
             Assert.Equal("Version 1.0.0", vm.CurrentAppVersionNumber);
             await vm.GoToChangeAuthenticationCodePageCommand.ExecuteAsync(null);
             Assert.IsType<ChangePin1Page>(Shell.Current.CurrentPage);
-            await vm.GoToAboutSithPageCommand.ExecuteAsync(null);
+            await vm.GoToAboutJalvetorPageCommand.ExecuteAsync(null);
             Assert.IsType<AboutJalvetorPage>(Shell.Current.CurrentPage);
             await vm.GoToActiveJalvetorPageCommand.ExecuteAsync(null);
             Assert.IsType<ActiveJalvetorPage>(Shell.Current.CurrentPage);

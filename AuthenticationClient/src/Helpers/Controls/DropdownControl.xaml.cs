@@ -291,8 +291,7 @@ public partial class DropdownControl : ContentView, INotifyPropertyChanged
     private static string GetItemValue(object item, string propertyName)
     {
         PropertyInfo itemProperty = item?.GetType().GetProperty(propertyName);
-        string value = itemProperty?.GetValue(item) as string;
-        return value;
+        return itemProperty?.GetValue(item) as string;
     }
 
     private void DropdownListViewItemSelected(object sender, SelectedItemChangedEventArgs selectedItemChangedEventArgs)

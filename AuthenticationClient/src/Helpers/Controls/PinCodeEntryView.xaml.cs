@@ -106,9 +106,9 @@ public partial class PinCodeEntryView
     /// </summary>
     static PinCodeEntryView()
     {
-        if (Application.Current.Resources.TryGetValue(JalvetorDustBackgroundResourceName, out var defaultValue))
+        if (Application.Current.Resources.TryGetValue(JalvetorDustBackgroundResourceName, out var dustBackgroundValue))
         {
-            JalvetorDustBackground = defaultValue as Color;
+            JalvetorDustBackground = dustBackgroundValue as Color;
         }
 
         if (Application.Current.Resources.TryGetValue(JalvetorOceanResourceName, out var oceanValue))
