@@ -26,7 +26,7 @@ lib=/usr/lib/$(uname -m)-linux-gnu
 pgrep -x pcscd >/dev/null || pcscd
 
 softhsm2-util --delete-token --token "$label" >/dev/null 2>&1 || true
-softhsm2-util --init-token --free --label "$label" --pin "$pin" --so-pin "$puk" >/dev/null
+slot=$(softhsm2-util --init-token --free --label "$label" --pin "$pin" --so-pin "$puk" | sed -n 's/.*reassigned to slot //p')
 work=$(mktemp -d)
 trap 'rm -rf "$work"' EXIT
 for key in 42:authentication:digitalSignature 23:signature:nonRepudiation; do
@@ -37,6 +37,6 @@ for key in 42:authentication:digitalSignature 23:signature:nonRepudiation; do
     openssl x509 -req -in "$work/$name.csr" -CA "$here/ca.crt.pem" -CAkey "$here/ca.key.pem" -set_serial "0x$(openssl rand -hex 8)" \
         -days 730 -extfile "$work/$name.ext" -outform DER -out "$work/$name.der" 2>/dev/null
     softhsm2-util --import "$work/$name.key" --token "$label" --label "$name" --id "$id" --pin "$pin" >/dev/null
-    pkcs11-tool --module "$module" --token-label "$label" --login --pin "$pin" --write-object "$work/$name.der" --type cert --id "$id" --label "$name" >/dev/null
+    pkcs11-tool --module "$module" --slot "$slot" --login --pin "$pin" --write-object "$work/$name.der" --type cert --id "$id" --label "$name" >/dev/null
 done
 echo "Card ready: token \"$label\", PIN $pin, PUK $puk"
